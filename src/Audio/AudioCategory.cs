@@ -1,0 +1,9 @@
+namespace Cross_platform.Game.Audio;
+
+/// <summary>The volume channel a sound plays on.</summary>
+public enum AudioCategory
+{
+    Sfx,
+    Ui,
+    Music,
+}
