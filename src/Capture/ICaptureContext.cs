@@ -62,10 +62,10 @@ public interface ICaptureContext
     void ClickMove(Vector3 at);
 
     /// <summary>Inject quests exactly as states exist on the wire, and open the log.</summary>
-    void PreviewQuests(params (string Title, int[] States)[] quests);
+    void PreviewQuests(params (string Id, int[] Progress)[] quests);
 
     /// <summary>Inject a party, the way the roster answer sends one.</summary>
-    void PreviewParty(params (string Name, int Level, float HpFrac, bool Online)[] members);
+    void PreviewParty(params (string Name, int Level, float HpFrac, bool Leader)[] members);
 
     /// <summary>Open the context menu for <paramref name="name"/>.</summary>
     void OpenPlayerMenu(string name);
