@@ -148,12 +148,12 @@ public sealed class MenuFlow : IDisposable
         // Resets to the main menu only when it is not already up, so the fatal dialog always sits
         // over the main menu.
         if (_menu.Top is not MainMenuScreen) ShowMainMenu();
-        _menu.Push(new MessageDialog(this, title, message, null, fatal: true));
+        _menu.Push(new MessageDialog(this, title, message, null, error: true));
     }
 
     public void ShowMessage(string title, string message, bool inGame = false)
     {
-        var d = new MessageDialog(this, title, message, null, fatal: true);
+        var d = new MessageDialog(this, title, message, null, error: true);
         if (inGame) _inGame.Push(d); else _menu.Push(d);
     }
 

@@ -28,13 +28,13 @@ public sealed class CaptureScene
     public Action<ICaptureContext> Stage { get; }
 
     public CaptureScene(string id, string description, Action<ICaptureContext> stage,
-        int extraSettleFrames = 0)
+        int settleFrames = 0)
     {
         Id = id;
         Description = description;
         Stage = stage;
         // Added to the global settle frame count for this scene only. A negative value would
         // shorten the settle window.
-        ExtraSettleFrames = extraSettleFrames;
+        ExtraSettleFrames = settleFrames;
     }
 }

@@ -340,7 +340,7 @@ public static class CaptureScenes
                 // another conversation.
                 XVector3 atPlayer = new(203.5f, 0f, 180.5f);
                 c.PlacePlayer(new XVector3(atPlayer.X, c.TerrainHeightAt(atPlayer.X, atPlayer.Z), atPlayer.Z));
-                c.TalkToNearestNpc(optionIndex: -1);
+                c.TalkToNearestNpc(chooseOption: -1);
             },
             settleFrames: 45);
 

@@ -54,7 +54,7 @@ public partial class Game1
         _menu!.ShowLoading(
             rc.Attempt == 1 ? "Connection lost. Reconnecting..."
                             : $"Connection lost. Reconnecting (attempt {rc.Attempt})...",
-            allowCancel: true);
+            cancellable: true);
     }
 
     /// <summary>

@@ -148,14 +148,14 @@ public partial class Game1
         // The online self-test and the flow test are different harnesses.
         if (_opts.OnlineTest is { } onlineTest)
             _onlineTest = new OnlineSelfTest(_menu, () => _gameplay != null,
-                onlineTest.Host, onlineTest.User, onlineTest.Password);
+                onlineTest.Server, onlineTest.User, onlineTest.Password);
         else if (_opts.FlowTest)
             _flowTest = new FlowSelfTest(
                 _menu,
-                gameplayReady: () => _gameplay != null,
+                inWorld: () => _gameplay != null,
                 client: () => _client,
-                talkTo: npc => _gameplay?.TalkTo(npc),
-                game: () => _gameplay,
+                talk: npc => _gameplay?.TalkTo(npc),
+                gameplay: () => _gameplay,
                 server: () => _server);
 
         // Harness runs drive input themselves, so real devices and UI input are ignored.

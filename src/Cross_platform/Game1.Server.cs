@@ -57,7 +57,7 @@ public partial class Game1
         try
         {
             // A failed start, such as a port in use, shows the message instead of attaching.
-            _server = new LocalServer(listenPort, link, headlessBackdrop: _capture.Enabled);
+            _server = new LocalServer(listenPort, link, fixedStart: _capture.Enabled);
         }
         catch (Exception e)
         {

@@ -107,7 +107,7 @@ public sealed class PreviewAdapter : IPreviewRenderer
         // An empty key means no model is selected, and the caller gets no texture instead of a
         // render.
         if (modelKey.Length == 0) return null;
-        _preview.Render(modelKey, Loadouts.For(modelKey), dt, tint, composite: false);
+        _preview.Render(modelKey, Loadouts.For(modelKey), dt, tint, turn: false);
         return _preview.Texture;
     }
 
@@ -128,7 +128,7 @@ public sealed class PreviewAdapter : IPreviewRenderer
         string model = Archetypes.PlayerModel(Archetypes.ForVocation(cls), (byte)appearance);
         var (tr, tg, tb) = Archetypes.AppearanceTint((byte)appearance);
         _preview.Render(model, Loadouts.For(model), (float)t.ElapsedGameTime.TotalSeconds,
-                        new Color(tr, tg, tb), composite: true);
+                        new Color(tr, tg, tb), turn: true);
         // The side is the shorter edge, so the square stays inside the area; e.g. 300x200 gives
         // 200, offset 50 each side horizontally.
         int s = Math.Min(area.Width, area.Height);

@@ -1,11 +1,8 @@
 using Cross_platform.Game.Capture;
 using Cross_platform.Game.Input;
-using Cross_platform.Game.Core;
 using Cross_platform.Game.Assets;
 using Cross_platform.Game.Render;
 using Cross_platform.Game.UI;
-using Cross_platform.Game.Net;
-using Cross_platform.Game.World;
 using Cross_platform.Sim.Movement;
 using Cross_platform.Sim.Core;
 using Cross_platform.Sim.World;
@@ -17,17 +14,9 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using NEntity = Cross_platform.Net.SnapshotEntity;
-using NProj = Cross_platform.Net.SnapshotProjectile;
-using NFlag = Cross_platform.Net.SnapshotFlag;
-using NZone = Cross_platform.Net.SnapshotZone;
-using NNpc = Cross_platform.Net.SnapshotNpc;
-using NLoot = Cross_platform.Net.SnapshotLoot;
-using NPower = Cross_platform.Net.SnapshotPowerUp;
-using MEntity = Cross_platform.Game.Multiplayer.RemoteEntity;
 
 namespace Cross_platform.Game.Gameplay;
 
-using static GameplayConstants;
 
 public sealed partial class GameplayScreen
 {
@@ -64,7 +53,7 @@ public sealed partial class GameplayScreen
         Vector3 me = LocalRenderPos;
         Viewport vp = _gd.Viewport;
 
-        if (_input.Device == InputDevice.Keyboard)
+        if (_input.Device == InputDevice.KeyboardMouse)
         {
             var mouse = _input.MousePosition.ToVector2();
             Ray world = _cam.ScreenRay(mouse, vp);
@@ -222,7 +211,7 @@ public sealed partial class GameplayScreen
         _pendingInteract = npc;
         // The walk goal is the ground under the NPC; UpdatePendingInteract cuts the walk short
         // once within talk range.
-        SetMoveGoal(GroundAt(n.Position.ToXna()), lockTarget: true);
+        SetMoveGoal(GroundAt(n.Position.ToXna()), force: true);
     }
 
     private void UpdatePendingInteract()
@@ -522,7 +511,7 @@ public sealed partial class GameplayScreen
                         else QueueCast(i);
                     }
                 }
-                else if (_input.Device == InputDevice.Keyboard)
+                else if (_input.Device == InputDevice.KeyboardMouse)
                 {
                     // Click-to-aim: pressing the armed slot again cancels.
                     _aimingSlot = _aimingSlot == i && !_armedByHold ? -1 : i;
@@ -553,7 +542,7 @@ public sealed partial class GameplayScreen
             }
         }
 
-        if (_input.Device == InputDevice.Keyboard)
+        if (_input.Device == InputDevice.KeyboardMouse)
         {
             HandleLeftClick();
             HandleRightClick();

@@ -1,10 +1,7 @@
 using System.Runtime.CompilerServices;
 using Cross_platform.Game.Audio;
 using Cross_platform.Game.Capture;
-using Cross_platform.Game.Content;
-using Cross_platform.Game.Diagnostics;
 using Cross_platform.Game.Input;
-using Cross_platform.Game.Net;
 using Cross_platform.Game.Render;
 using Cross_platform.Game.UI;
 using Cross_platform.Net;
@@ -364,6 +361,36 @@ public sealed partial class GameplayScreen : ICaptureContext, IDisposable, IWorl
             return Vector2.Zero;
         }
         return d / len;
+    }
+
+    /// <summary>
+    /// The client's tick callback: packs this tick's movement and the one-shot latches set by the
+    /// input handlers into a command, then clears the latches so each fires once.
+    /// </summary>
+    private InputCmd BuildInput(uint tick)
+    {
+        Vector2 move = _input.Move != Vector2.Zero ? CameraToWorld(_input.Move)
+            : _moveTarget is { } goal ? SteerToMoveTarget(goal) : Vector2.Zero;
+        if (move.LengthSquared() > 1f) move.Normalize();
+        var cmd = new InputCmd
+        {
+            Tick = tick,
+            Move = new System.Numerics.Vector2(move.X, move.Y),
+            Yaw = _localYaw,
+            Jump = _pJump,
+            Stop = _pStop,
+            Attack = _pAttack,
+            AttackTarget = _locked,
+            ReleaseTarget = _pRelease,
+            Item = _pItem,
+            CastSlot = (sbyte)_pCast,
+            CastAim = _pCastAim.ToSys(),
+            CastTarget = _pCastTarget,
+        };
+        _pJump = _pStop = _pAttack = _pRelease = false;
+        _pItem = 0;
+        _pCast = -1;
+        return cmd;
     }
 
     private void OnSimEvents(IReadOnlyList<SimEvent> events)

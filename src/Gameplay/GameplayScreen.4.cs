@@ -37,7 +37,7 @@ public sealed partial class GameplayScreen : ICaptureContext, IDisposable, IWorl
             {
                 var mk = MarkerFor(e);
                 // Both quest states share the larger gold dot, whether the quest is ready or not.
-                bool quest = mk is NpcMarker.QuestAvailable or NpcMarker.QuestUnready;
+                bool quest = mk is NpcMarker.Available or NpcMarker.InProgress;
                 markers.Add(new Minimap.Marker
                 {
                     World = VecConv.ToXna(e.Position),

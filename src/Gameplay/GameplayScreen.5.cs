@@ -90,7 +90,7 @@ public sealed partial class GameplayScreen : ICaptureContext, IDisposable, IWorl
             RespawnIn = (float)Math.Max(0, (_death.until - _client.ServerTimeEstimate) / 30d),
             // No cursor to show when nobody's holding a mouse — a stray click would confirm an
             // aim from somewhere that has nothing to do with where the shot is going.
-            Mouse = CaptureMode || _input.Device != InputDevice.Keyboard ? null : _input.MousePosition,
+            Mouse = CaptureMode || _input.Device != InputDevice.KeyboardMouse ? null : _input.MousePosition,
             // The tracker's anchor sits below the minimap.
             TrackerTop = MinimapRect(vp).Bottom + 32,
             MinimapRect = Rectangle.Union(MinimapRect(vp),

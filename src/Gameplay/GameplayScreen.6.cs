@@ -5,7 +5,6 @@ using Cross_platform.Game.Audio;
 using Cross_platform.Game.Camera;
 using Cross_platform.Game.Capture;
 using Cross_platform.Game.Input;
-using Cross_platform.Game.Net;
 using Cross_platform.Game.Render;
 using Cross_platform.Game.UI;
 using Cross_platform.Net;
@@ -157,7 +156,7 @@ public sealed partial class GameplayScreen : ICaptureContext, IDisposable, IWorl
     {
         // Cleared first so a frame with no hit, or a non-mouse device, shows no hover.
         _hoveredLoot = 0;
-        if (_input.Device != InputDevice.MouseKeyboard) return; // mouse-only hover
+        if (_input.Device != InputDevice.KeyboardMouse) return; // mouse-only hover
         var m = _input.MousePosition;
         var me = LocalRenderPos;
         float bestD = float.MaxValue;
@@ -288,7 +287,7 @@ public sealed partial class GameplayScreen : ICaptureContext, IDisposable, IWorl
             foreach (var lm in world.Landmarks)
                 pins.Add(new MapPin(VecConv.ToXna(lm.Position), MapPinKind.Landmark, lm.Name, Color.White));
             foreach (var n in world.ResourceNodes)
-                pins.Add(new MapPin(VecConv.ToXna(n.Position), MapPinKind.ResourceNode,
+                pins.Add(new MapPin(VecConv.ToXna(n.Position), MapPinKind.Resource,
                     Resources.Get(n.DefKey)?.DisplayName ?? "", new Color(150, 200, 140)));
             foreach (var e in world.DungeonEntrances)
                 pins.Add(new MapPin(VecConv.ToXna(e.Position), MapPinKind.Dungeon, PortalLabel(e),
@@ -298,7 +297,7 @@ public sealed partial class GameplayScreen : ICaptureContext, IDisposable, IWorl
         foreach (var (pos, radius, label) in QuestAreas())
             pins.Add(new MapPin(pos, MapPinKind.QuestArea, label, QuestAreaColor, radius));
         foreach (var it in _lootDrops.Values)
-            pins.Add(new MapPin(new Vector3(it.PosX, it.PosY, it.PosZ), MapPinKind.GroundItems,
+            pins.Add(new MapPin(new Vector3(it.PosX, it.PosY, it.PosZ), MapPinKind.Loot,
                 it.ItemName, RarityColor(it.Rarity)));
         // Read once so party checks in the loop compare against one snapshot of the local player.
         var me = Me;
@@ -319,7 +318,7 @@ public sealed partial class GameplayScreen : ICaptureContext, IDisposable, IWorl
                 pins.Add(new MapPin(VecConv.ToXna(e.Position), kind, e.Name, QuestAreaColor));
             }
             else if (e.Kind == EntityKind.Player && me is { } m && e.PartyId != 0 && e.PartyId == m.PartyId)
-                pins.Add(new MapPin(VecConv.ToXna(e.Position), MapPinKind.PartyMember, e.Name,
+                pins.Add(new MapPin(VecConv.ToXna(e.Position), MapPinKind.Party, e.Name,
                     new Color(120, 230, 140)));
         }
         // Added last, presumably so it is on top if pins are drawn in list order.

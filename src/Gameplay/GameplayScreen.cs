@@ -14,11 +14,9 @@ using Cross_platform.Shared.DTOs;
 using Cross_platform.Shared.Packets;
 using Cross_platform.Sim.Abilities;
 using Cross_platform.Sim.Combat;
-using Cross_platform.Sim.Constants;
 using Cross_platform.Sim.Content;
 using Cross_platform.Sim.Core;
 using Cross_platform.Sim.Movement;
-using Cross_platform.Sim.Navigation;
 using Cross_platform.Sim.World;
 using Cross_platform.Game.App;
 using Microsoft.Xna.Framework;
@@ -107,7 +105,7 @@ public sealed partial class GameplayScreen : ICaptureContext, IDisposable, IWorl
     bool _showDebug;
     double _time;
     float _fps;
-    (string Text, int Pct, int Xp) _death;
+    (string uid, long until, int xp) _death;
     float _combatAge = 99f;
 
     readonly bool _ownsModels;
@@ -131,7 +129,7 @@ public sealed partial class GameplayScreen : ICaptureContext, IDisposable, IWorl
     readonly Dictionary<int, double> _lootAskedAt = new();
     double _lootReachedAt = -1;
     readonly Dictionary<int, double> _lootGaveUp = new();
-    readonly Dictionary<uint, (bool, float)> _feet = new();
+    readonly Dictionary<uint, (bool grounded, float step)> _feet = new();
 
     /// <summary>Screenshot-capture only. Enables <see cref="ICaptureContext"/>.</summary>
     public bool CaptureMode { get; set; }
@@ -274,7 +272,7 @@ public sealed partial class GameplayScreen : ICaptureContext, IDisposable, IWorl
     public void GamepadTap(int slot, Vector3 lookToward) => _captureTap = (slot, lookToward, MoveStallLimitTicks);
     public void GamepadFlick(Vector2 stick, int times) => _captureFlick = (stick, times, MoveStallLimitTicks);
     public void TalkToNearestNpc(int chooseOption = -1) => _captureTalk = (chooseOption, 15);
-    public void ClickMove(Vector3 at) => SetMoveGoal(at, keepLock: true);
+    public void ClickMove(Vector3 at) => SetMoveGoal(at, force: true);
     public void OpenPanel(int index) => PendingPanel = index;
     public void PreviewQuests(params (string Id, int[] Progress)[] quests) => _previewQuests = quests
         .Select(q => new Shared.DTOs.ActiveQuestDto { QuestId = q.Id, ObjectiveProgress = q.Progress.Select((v, i) => (v, i)).ToDictionary(t => t.i.ToString(), t => t.v) }).ToList();
@@ -326,7 +324,7 @@ public sealed partial class GameplayScreen : ICaptureContext, IDisposable, IWorl
     public bool PvpBoardToggleRequested { get; set; }
     public bool MapToggleRequested { get; set; }
     // left-click with an empty world hit opens the universal player menu for this name
-    public (string Name, int Kind, bool InMyParty, bool InMyGuild)? PendingPlayerMenu { get; set; }
+    public (string Name, int Level, bool InMyParty, bool IHaveParty)? PendingPlayerMenu { get; set; }
     // station menus
     public StcShopOpenPacket? PendingShop { get; set; }
     public StcNpcDialogPacket? PendingNpcDialog { get; set; }

@@ -87,7 +87,7 @@ public sealed class Particles : IDisposable
 
     // Convenience emitters.
     public void Burst(Vector3 at, string tex, Color c, int count, float speed, float life, float size,
-        bool additive = true, float gravity = 0f, float upBias = 0.3f)
+        bool additive = true, float gravity = 0f, float upBias = 0.3f, float startOpacity = 1f)
     {
         var ti = Tex(tex);
         for (int i = 0; i < count; i++)
@@ -103,7 +103,7 @@ public sealed class Particles : IDisposable
                 Life = life * R(0.6f, 1.1f),
                 Size0 = size,
                 Size1 = size * 0.2f,
-                C0 = c,
+                C0 = c * startOpacity,
                 C1 = new Color(c, 0),
                 Rot = R(0, MathF.PI * 2),
                 RotVel = R(-4, 4),

@@ -81,7 +81,7 @@ public sealed class CharacterSheetScreen : PanelScreen
         if (_dirty) { Rebuild(); _dirty = false; }
 
         var panel = PanelRect(ui);
-        var content = ContentArea(ui, panel, footer: true);
+        var content = ContentArea(ui, panel, subtitle: true);
         var rowH = ui.Px(72f);
         int gap = ui.Px(14f);
         int y = content.Y + ui.Px(10f);
@@ -111,7 +111,7 @@ public sealed class CharacterSheetScreen : PanelScreen
         DrawTitledPanel(ui, PanelRect(ui), "CHARACTER", $"Level {level}  —  {xp}/{need} XP  —  {s?.Gold ?? 0} gold  —  {points} point(s) to spend");
 
         var panel = PanelRect(ui);
-        var content = ContentArea(ui, panel, footer: true);
+        var content = ContentArea(ui, panel, subtitle: true);
         var rowH = ui.Px(72f);
         int gap = ui.Px(14f);
         int y = content.Y + ui.Px(10f);

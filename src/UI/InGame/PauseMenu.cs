@@ -35,7 +35,7 @@ public sealed class PauseMenu : MenuScreen
         _quit = W.Add(new Button("Quit game", () => flow.PushInGame(new ConfirmDialog(flow,
             title: "Quit game?",
             message: "Close Weather Veins and return to the desktop.",
-            confirmText: "Quit", onConfirm: flow.RequestQuit, dangerous: true)), ButtonStyle.Danger));
+            confirmText: "Quit", onConfirm: flow.RequestQuit, danger: true)), ButtonStyle.Danger));
     }
 
     public override void OnEnter(UiContext ui)
@@ -50,7 +50,7 @@ public sealed class PauseMenu : MenuScreen
     protected override void Layout(UiContext ui)
     {
         Rectangle panel = PanelRect(ui);
-        Rectangle c = ContentArea(ui, panel, withTitle: true);
+        Rectangle c = ContentArea(ui, panel, subtitle: true);
         int w = c.Width; int h = ui.Px(62); int gap = ui.Px(16);
         int y = c.Y + ui.Px(6);
 

@@ -51,7 +51,7 @@ public sealed class PlayerMenuScreen : MenuScreen
 
     protected override void Layout(UiContext ui)
     {
-        Rectangle c = ContentArea(ui, PanelRect(ui), withTitle: true);
+        Rectangle c = ContentArea(ui, PanelRect(ui), subtitle: true);
         int h = ui.Px(52), gap = ui.Px(12);
         int y = c.Y;
         foreach (var b in _buttons) { b.Bounds = new Rectangle(c.X, y, c.Width, h); y += h + gap; }

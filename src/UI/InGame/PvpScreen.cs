@@ -61,7 +61,7 @@ public sealed class PvpScreen : PanelScreen
     protected override void Layout(UiContext ui)
     {
         Rectangle panel = PanelRect(ui);
-        Rectangle c = ContentArea(ui, panel, withTitle: true);
+        Rectangle c = ContentArea(ui, panel, subtitle: true);
         int header = ui.Px(30);
         int rowH = ui.Px(52);
         int gap = ui.Px(10);
@@ -83,7 +83,7 @@ public sealed class PvpScreen : PanelScreen
         DrawTitledPanel(ui, PanelRect(ui), "PVP STANDINGS",
             $"You: {me?.PvpKills ?? 0} kills, {me?.PvpDeaths ?? 0} deaths, {me?.Bounty ?? 0} bounty on your head");
         Rectangle panel = PanelRect(ui);
-        Rectangle c = ContentArea(ui, panel, withTitle: true);
+        Rectangle c = ContentArea(ui, panel, subtitle: true);
         Section(ui, "Leaderboard", c.X, c.Y, c.Width);
     }
 

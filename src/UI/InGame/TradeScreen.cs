@@ -211,7 +211,7 @@ public sealed class TradeScreen : MenuScreen
 
     private (Rectangle Mine, Rectangle Theirs, Rectangle Bag, Rectangle Side) Areas(UiContext ui)
     {
-        var inner = ContentArea(ui, PanelRect(ui), hint: true);
+        var inner = ContentArea(ui, PanelRect(ui), subtitle: true);
         var side = ui.Px(320); var gap = ui.Px(28);
         var mainW = inner.Width - side - gap;
         var halfW = (mainW - gap) / 2;

@@ -3,7 +3,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Cross_platform.Shared.DTOs;
 using Cross_platform.Shared.Enums;
-using Cross_platform.Shared.Models.Knowledge;
 
 namespace Cross_platform.Game.UI.Screens;
 
@@ -42,7 +41,7 @@ public sealed class CharacterCreateScreen : MenuScreen
         // Index 0 to 11 maps to "Style 1" to "Style 12". Prefill clamps into that range, and
         // Create casts the index to a byte.
         _appearance = W.Add(new Selector("Appearance",
-            Enumerable.Range(1, 12).Select(i => $"Style {i}").ToArray()) { LabelFraction = 0.36f });
+            Enumerable.Range(1, 12).Select(i => $"Style {i}").ToArray(), 0) { LabelFraction = 0.36f });
 
         _create = W.Add(new Button("Create", Create, ButtonStyle.Primary) { Icon = flow.Ui.Skin.Icon("checkmark") });
         _back = W.Add(new Button("Back", () => OnBack(flow.Ui)));
@@ -235,7 +234,7 @@ public sealed class CharacterCreateScreen : MenuScreen
         {
             // Moving focus onto a card with the keyboard selects that class at once. With the
             // mouse, a click is needed, so hovering alone never changes the class.
-            if (focused && !Hovered && ui.Input.Nav != UiNav.None) _owner.Choose(_v, ui);
+            if (focused && !Hovered && ui.Input.Nav != NavDir.None) _owner.Choose(_v, ui);
         }
 
         public override void Draw(UiContext ui, bool focused)

@@ -110,7 +110,7 @@ public sealed class CharacterSelectScreen : MenuScreen
         Flow.Push(new ConfirmDialog(Flow, "Delete character?",
             $"{c.Name} (level {c.Level}) will be gone for good.",
             "Delete", () => _svc.Delete(c.CharacterId),
-            destructive: true, cancelLabel: "Cancel"));
+            danger: true, cancelText: "Cancel"));
     }
 
     // ---------------------------------------------------------------
@@ -120,7 +120,7 @@ public sealed class CharacterSelectScreen : MenuScreen
     public override void OnBack(UiContext ui)
     {
         Flow.Push(new ConfirmDialog(Flow, "Leave?", "Disconnect and return to the main menu.",
-            "Leave", Flow.RequestBackToMainMenu, destructive: false, cancelLabel: "Cancel"));
+            "Leave", Flow.RequestBackToMainMenu, danger: false, cancelText: "Cancel"));
     }
 
     private (Rectangle panel, Rectangle preview) Panels(UiContext ui)

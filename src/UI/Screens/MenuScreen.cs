@@ -1,4 +1,5 @@
 using System;
+using Cross_platform.Game.App;
 using Cross_platform.Game.UI.Kit;
 using Microsoft.Xna.Framework;
 

@@ -152,7 +152,7 @@ public sealed class OnlineScreen : MenuScreen
             _api.LogoutAsync(_session.RefreshToken);
         }
         _session = null;
-        SettingsStore.Update(s => s.OnlineRefreshToken = "");
+        SettingsStore.Update(s => s.OnlineRefreshToken = "", SettingsArea.Other);
         _status = "";
         W.Focus(_account);
     }
@@ -228,7 +228,7 @@ public sealed class OnlineScreen : MenuScreen
                     s.AccountServer = _api!.BaseUrl;
                     s.OnlineAccount = _account.Text.Trim().Length > 0 ? _account.Text.Trim() : signIn.Account;
                     s.OnlineRefreshToken = remember ? signIn.RefreshToken : "";
-                });
+                }, SettingsArea.Other);
                 if (_session.Worlds.Count > 0)
                 {
                     W.Focus(_worldButtons[0]);
@@ -241,7 +241,7 @@ public sealed class OnlineScreen : MenuScreen
                 // keep it for the next start.
                 if (result.Unauthorized)
                 {
-                    SettingsStore.Update(s => s.OnlineRefreshToken = "");
+                    SettingsStore.Update(s => s.OnlineRefreshToken = "", SettingsArea.Other);
                 }
                 _session = null;
                 Flow.Ui.Play("ui_error");
@@ -287,7 +287,7 @@ public sealed class OnlineScreen : MenuScreen
     protected override void Layout(UiContext ui)
     {
         var panel = PanelRect(ui);
-        var content = ContentArea(ui, panel, header: true);
+        var content = ContentArea(ui, panel, subtitle: true);
         int boxH = BoxH(ui);
         int gap = ui.Px(18);
         int y = content.Y + ui.Px(6);
