@@ -367,14 +367,14 @@ public sealed partial class GameplayScreen : ICaptureContext, IDisposable, IWorl
     /// The client's tick callback: packs this tick's movement and the one-shot latches set by the
     /// input handlers into a command, then clears the latches so each fires once.
     /// </summary>
-    private InputCmd BuildInput(uint tick)
+    private InputCmd BuildInput(int tick)
     {
         Vector2 move = _input.Move != Vector2.Zero ? CameraToWorld(_input.Move)
             : _moveTarget is { } goal ? SteerToMoveTarget(goal) : Vector2.Zero;
         if (move.LengthSquared() > 1f) move.Normalize();
         var cmd = new InputCmd
         {
-            Tick = tick,
+            Tick = (uint)tick,
             Move = new System.Numerics.Vector2(move.X, move.Y),
             Yaw = _localYaw,
             Jump = _pJump,

@@ -64,7 +64,12 @@ public sealed class UiGraphicsFixture : IDisposable
     public void Dispose() => Game.Dispose();
 }
 
-public class UiContextTests : IClassFixture<UiGraphicsFixture>
+/// <summary>One hidden game per test run: MonoGame makes no second GraphicsDevice in a process.</summary>
+[CollectionDefinition("Gpu")]
+public class GpuCollection : ICollectionFixture<UiGraphicsFixture> { }
+
+[Collection("Gpu")]
+public class UiContextTests
 {
     private readonly UiGraphicsFixture _fx;
     public UiContextTests(UiGraphicsFixture fx) => _fx = fx;
