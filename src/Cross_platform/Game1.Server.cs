@@ -38,7 +38,10 @@ public partial class Game1
             return "dev";
         // Generated the first time only and saved, so later launches reuse it.
         if (SettingsStore.Current.LocalSecret.Length == 0)
+        {
             SettingsStore.Update(v => v.LocalSecret = Guid.NewGuid().ToString("N"), SettingsArea.Other);
+            SettingsStore.Save();
+        }
         return SettingsStore.Current.LocalSecret;
     }
 

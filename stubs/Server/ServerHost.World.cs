@@ -20,7 +20,7 @@ public sealed partial class ServerHost
         var feet = at ?? zone.World.Map.World.PlayerSpawn;
         var e = new Entity
         {
-            Kind = EntityKind.Player, Archetype = arch.Id, Name = c.Name, Level = c.Level, Faction = Faction.Player,
+            Kind = EntityKind.Player, Archetype = arch.Id, Name = c.Name, Level = c.Level, Faction = Faction.Player, PartyId = s.Party?.Id ?? 0,
             Appearance = c.Appearance, Session = s, Mover = MoverState.At(feet), Home = feet, OnPortal = true,
             Kit = zone.MapName == "proving_grounds" ? AbilityDefs.ProvingGroundsKit : arch.Kit,
         };
@@ -33,7 +33,8 @@ public sealed partial class ServerHost
         s.Inputs.Clear();
         s.AckTick = 0;
         PushState(s);
-        s.Send(new StcEnterWorldPacket { MapName = zone.MapName, LocalId = e.Id, Kit = e.Kit, ServerTick = zone.World.Tick, Position = feet });
+        var kit = e.Kit.Select((id, slot) => e.AbilityAt(slot)?.Id ?? id).ToArray();
+        s.Send(new StcEnterWorldPacket { MapName = zone.MapName, LocalId = e.Id, Kit = kit, ServerTick = _tick, Position = feet });
         foreach (var d in zone.World.Loot) s.Send(SimWorld.LootPacket(d));
     }
 

@@ -122,6 +122,7 @@ public sealed partial class ServerHost : IDisposable
         foreach (var z in zones) z.Tick(_tick);
         foreach (var z in zones) AfterTick(z);
         foreach (var z in zones) z.SendWorld();
+        if (_tick % SimConfig.TickRate == 0) RefreshPartyRosters();
         if (_dirty || _tick % AutosaveTicks == 0) SaveDatabase();
     }
 
@@ -134,6 +135,7 @@ public sealed partial class ServerHost : IDisposable
         switch (ev.Type)
         {
             case TransportEventType.Connected:
+                if (_sessions.TryGetValue(key, out var stale)) Close(stale);   // an id used again
                 _sessions[key] = new Session(this, t, ev.ConnectionId, singlePlayer);
                 break;
             case TransportEventType.Disconnected:

@@ -113,7 +113,7 @@ public class ServerTests
     }
 
     [Fact]
-    public void TicketSignIn_IsRedeemedAtTheAccountService_AndASpentTicketIsRefused()
+    public async Task TicketSignIn_IsRedeemedAtTheAccountService_AndASpentTicketIsRefused()
     {
         var l = new TcpListener(IPAddress.Loopback, 0);
         l.Start();
@@ -124,8 +124,8 @@ public class ServerTests
         try
         {
             using var http = new HttpClient();
-            var signIn = http.PostAsJsonAsync($"http://127.0.0.1:{port}/api/login", new { account = "Frank", password = "pw" }).Result;
-            var ticket = JsonDocument.Parse(signIn.Content.ReadAsStringAsync().Result).RootElement.GetProperty("ticket").GetString()!;
+            var signIn = await http.PostAsJsonAsync($"http://127.0.0.1:{port}/api/login", new { account = "Frank", password = "pw" });
+            var ticket = JsonDocument.Parse(await signIn.Content.ReadAsStringAsync()).RootElement.GetProperty("ticket").GetString()!;
             using var server = new LocalServer(null, fixedStart: true);
             var results = new List<StcLoginResultPacket>();
             using var a = new GameClient(server.Connect());
