@@ -197,7 +197,7 @@ public sealed class LocalServer : IDisposable
         // The directory is per OS user and shared by every launch. A fresh start still reuses the
         // same character database.
         var dataDir = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
             "WeatherVeins", "local-server");
         // ResumeWhereLoggedOut is the inverse of fixedStart, so the default launch resumes.
         ServerConfig config = new() { DataDirectory = dataDir, ResumeWhereLoggedOut = !fixedStart };

@@ -122,7 +122,7 @@ public static class SettingsStore
 
     /// <summary>Where the settings live. Per-user, outside the install directory.</summary>
     public static string FilePath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
         "WeatherVeins", "settings.json");
 
     public static void Load()

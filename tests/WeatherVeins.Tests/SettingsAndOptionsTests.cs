@@ -34,6 +34,27 @@ public class SettingsAndOptionsTests
     }
 
     [Fact]
+    public void LaunchOptions_LastModeWinsAndValuesAreOptional()
+    {
+        Assert.Equal(LaunchMode.Menu, LaunchOptions.Parse(["--listen", "--menu"]).Mode);
+        var join = LaunchOptions.Parse(["--menu", "--connect", "example.lan:7000"]);
+        Assert.Equal((LaunchMode.Connect, "example.lan", 7000), (join.Mode, join.Host, join.Port));
+        Assert.Null(join.User);
+
+        // A flag's missing value reads as not given; the next flag is still read as a flag.
+        var bare = LaunchOptions.Parse(["--listen", "--user", "--password"]);
+        Assert.Equal((LaunchMode.Listen, 9050, "dev", true, false), (bare.Mode, bare.Port, bare.Password, bare.PasswordGiven, bare.UserGiven));
+        Assert.False(string.IsNullOrEmpty(bare.User));
+
+        // Capture turns only a menu launch into quick play.
+        Assert.Equal(LaunchMode.QuickPlay, LaunchOptions.Parse(["--capture"]).Mode);
+        Assert.Equal(LaunchMode.Listen, LaunchOptions.Parse(["--capture", "--listen", "9100"]).Mode);
+
+        var link = LaunchOptions.Parse(["--lag", "120", "--jitter", "x", "--loss", "2.5"]);
+        Assert.Equal((120, 0, 0.025f), (link.LagMs, link.JitterMs, link.Loss));
+    }
+
+    [Fact]
     public void SettingsStore_LoadSanitizesBrokenFilesAndSavesOnlyChanges()
     {
         Directory.CreateDirectory(Path.GetDirectoryName(SettingsStore.FilePath)!);
