@@ -22,12 +22,13 @@ public partial class Game1
 
     /// <summary>
     /// Disconnect reasons that are worth retrying rather than reporting: the server went away
+    /// (PeerNotFound: it restarted and no longer knows this connection)
     /// or never answered. Everything else is final and is reported as it is, so it must NOT
     /// loop silently.
     /// </summary>
     private static bool TransientDisconnect(string? reason) =>
         reason is "Timeout" or "ConnectionFailed" or "HostUnreachable"
-            or "NetworkUnreachable" or "UnknownHost" or "Reconnect";
+            or "NetworkUnreachable" or "UnknownHost" or "Reconnect" or "PeerNotFound";
 
     /// <summary>
     /// Tears the dead connection down and schedules the next attempt. Backs off a little:

@@ -796,7 +796,10 @@ public sealed class Hud
 
     private void Panel(SpriteBatch sb, Rectangle r, Color? frame = null)
     {
-        Nine(sb, _skin.Fill(FrameStyle.Panel), r, 16, 2, UiTheme.PanelBottom * 0.9f);
+        var fill = _skin.Fill(FrameStyle.Panel);
+        // A missing fill texture comes back as the 1x1 pixel: a plain fill.
+        if (ReferenceEquals(fill, _skin.Pixel)) Blit(sb, fill, r, UiTheme.PanelBottom * 0.9f);
+        else Nine(sb, fill, r, 16, 2, UiTheme.PanelBottom * 0.9f);
         Nine(sb, _skin.Frame(FrameStyle.Panel), r, 16, 2, frame ?? UiTheme.Frame);
     }
 
@@ -809,8 +812,16 @@ public sealed class Hud
     private void Blit(SpriteBatch sb, Texture2D t, Rectangle r, Color c)
         => sb.Draw(t, r, c * _a);
 
+    /// <summary>A missing frame texture comes back as the 1x1 pixel, which nine-slicing would turn
+    /// into a slab over what it frames, so it becomes an outline <paramref name="scale"/> px wide.</summary>
     private void Nine(SpriteBatch sb, Texture2D t, Rectangle r, int margin, int scale, Color c)
-        => _skin.DrawNine(sb, t, r, margin, scale, c * _a, true);
+    {
+        if (!ReferenceEquals(t, _skin.Pixel)) { _skin.DrawNine(sb, t, r, margin, scale, c * _a, true); return; }
+        Blit(sb, t, new Rectangle(r.X, r.Y, r.Width, scale), c);
+        Blit(sb, t, new Rectangle(r.X, r.Bottom - scale, r.Width, scale), c);
+        Blit(sb, t, new Rectangle(r.X, r.Y, scale, r.Height), c);
+        Blit(sb, t, new Rectangle(r.Right - scale, r.Y, scale, r.Height), c);
+    }
 
     private void Text(SpriteBatch sb, string s, Vector2 pos, Color c, float scale)
     {

@@ -103,11 +103,11 @@ public sealed class ItemIcons : IDisposable
         var sword = Matrix.CreateRotationY(MathF.PI / 2f) * Matrix.CreateRotationZ(-MathF.PI / 4f);
 
         // The weapon gets the same pose as the sword icons; most others get the stock lean (see Pose()).
-        yield return ("Weapon", Model("adventurers/sword_1handed"), sword);
+        yield return ("Hands", Model("adventurers/sword_1handed"), sword);
         // 1.9707963 is π/2 + 0.4 radians, turning the shield face toward the camera with a slight
         // angle.
         yield return ("Offhand", Model("adventurers/shield_round"), Matrix.CreateRotationY(1.9707963f));
-        yield return ("Helmet", Mesh(Helm), std);
+        yield return ("Head", Mesh(Helm), std);
         yield return ("Chest", Mesh(m => Torso(m, Leather, DarkLeather, false)), std);
         yield return ("Legs", Mesh(m =>
         {
@@ -124,7 +124,7 @@ public sealed class ItemIcons : IDisposable
             m.Box(new(0, -0.5f, 0), new(0.36f, 0.16f, 0.15f), DarkLeather);                                           // cuff
         }), Matrix.CreateRotationY(-0.3f));
         // These ghost poses repeat the item poses in Pose(); change both together.
-        yield return ("Accessory", Mesh(m => Amulet(m, Jade)), Matrix.CreateRotationX(0.25f));
+        yield return ("Neck", Mesh(m => Amulet(m, Jade)), Matrix.CreateRotationX(0.25f));
     }
 
     private List<Part> Build(ItemDef d)

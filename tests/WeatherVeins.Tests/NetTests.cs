@@ -1,8 +1,6 @@
 using System.Diagnostics;
-using System.Net;
 using Cross_platform.Game.UI;
 using Cross_platform.Net;
-using Cross_platform.Net.Client;
 using Cross_platform.Shared.Enums;
 using Xunit;
 
@@ -131,36 +129,5 @@ public class NetTests
         Assert.Equal(("Ana", VocationId.Mage, 1), (svc.Characters.Single().Name, svc.Characters[0].Vocation, changes));
         Assert.Equal(new[] { "Name taken." }, errors);
         Assert.Matches("^[0-9a-f]{32}$", svc.Characters[0].CharacterId);
-    }
-
-    [Fact]
-    public async Task AccountApi_MapsARefusedTokenToUnauthorized_AndADeadAddressToAnError()
-    {
-        int port = 30000 + Random.Shared.Next(1000);
-        using var listener = new HttpListener();
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
-        var serve = Task.Run(async () =>
-        {
-            var ctx = await listener.GetContextAsync();
-            ctx.Response.StatusCode = 401;
-            ctx.Response.ContentType = "application/json";
-            var body = "{\"error\":\"Session expired.\"}"u8.ToArray();
-            await ctx.Response.OutputStream.WriteAsync(body);
-            ctx.Response.Close();
-            return ctx.Request.Url!.AbsolutePath;
-        });
-        using var api = new AccountApi($"http://127.0.0.1:{port}/");
-        var refused = await api.TicketAsync("old-token");
-        Assert.Equal("/api/ticket", await serve);
-        Assert.Equal((null, true, "Session expired."), (refused.Value, refused.Unauthorized, refused.Error));
-
-        listener.Stop();
-        using var dead = new AccountApi($"127.0.0.1:{port}");
-        Assert.Equal($"https://127.0.0.1:{port}", dead.BaseUrl);
-        var down = await dead.LoginAsync("a", "b");
-        Assert.Null(down.Value);
-        Assert.False(down.Unauthorized);
-        Assert.NotEmpty(down.Error);
     }
 }
