@@ -694,7 +694,9 @@ public sealed class Hud
         float lineH = 22f;
         // The help box is centred horizontally and starts 120 px above the screen middle. Its
         // height grows by 22 px per line.
-        Rectangle r = new(vp.Width / 2 - 330, vp.Height / 2 - 120, 660, (int)(lines.Length * lineH + 24f));
+        // At least 660 px wide, wider when the face's widest line needs it.
+        int w = Math.Max(660, (int)lines.Max(l => Measure(l, 0.78f).X) + 32);
+        Rectangle r = new(vp.Width / 2 - w / 2, vp.Height / 2 - 120, w, (int)(lines.Length * lineH + 24f));
         Blit(sb, _px, r, new Color(10, 12, 18) * 0.88f);
         Border(sb, r, new Color(120, 130, 160), 1);
         for (int i = 0; i < lines.Length; i++)
