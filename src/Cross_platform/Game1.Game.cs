@@ -46,8 +46,13 @@ public partial class Game1
                                              Environment.GetEnvironmentVariable("WV_NOVSYNC") != "1" &&
                                              (headless || settings.VSync),
         };
-        // Forces 4 samples on the presentation parameters, matching the capture target.
-        _graphics.PreparingDeviceSettings += (_, e) => e.GraphicsDeviceInformation.PresentationParameters.MultiSampleCount = 4;
+        // Forces 4 samples on the presentation parameters, matching the capture target. The back
+        // buffer keeps its contents when a render target (the character preview) is drawn mid-frame.
+        _graphics.PreparingDeviceSettings += (_, e) =>
+        {
+            e.GraphicsDeviceInformation.PresentationParameters.MultiSampleCount = 4;
+            e.GraphicsDeviceInformation.PresentationParameters.RenderTargetUsage = RenderTargetUsage.PreserveContents;
+        };
 
         Content.RootDirectory = "Content";
         IsMouseVisible = true;
