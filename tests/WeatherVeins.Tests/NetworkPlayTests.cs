@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using Cross_platform.Accounts;
@@ -6,7 +5,6 @@ using Cross_platform.Net;
 using Cross_platform.Net.Client;
 using Cross_platform.Shared.DTOs;
 using Cross_platform.Shared.Enums;
-using Cross_platform.Sim.Core;
 using Xunit;
 
 namespace Cross_platform.Tests;
@@ -38,21 +36,6 @@ public class NetworkPlayTests
         throw new TimeoutException("the host did not start:\n" + host.Output);
     }
 
-    /// <summary>Runs the client's Update in real time until <paramref name="until"/> holds.</summary>
-    private static void Pump(GameClient c, Func<bool> until, int ms = 15000)
-    {
-        var sw = Stopwatch.StartNew();
-        double last = 0;
-        while (!until())
-        {
-            if (sw.ElapsedMilliseconds > ms) throw new TimeoutException("client phase " + c.Phase);
-            Thread.Sleep(5);
-            double now = sw.Elapsed.TotalSeconds;
-            c.Update(now - last, t => InputCmd.Empty((uint)t));
-            last = now;
-        }
-    }
-
     [Fact]
     public void HostedGame_TakesAGameClientOverUdp_ThroughSignInCreateAndIntoTheWorld()
     {
@@ -63,15 +46,15 @@ public class NetworkPlayTests
         using var c = new GameClient(lite);
         var rosters = new List<List<CharacterSummaryDto>>();
         c.CharacterList += rosters.Add;
-        Pump(c, () => c.Phase == ClientPhase.AwaitingLogin);
+        ServerTests.Pump(c, () => c.Phase == ClientPhase.AwaitingLogin, ms: 15000);
         c.Login("ann", "pw");
-        Pump(c, () => rosters.Count > 0);
+        ServerTests.Pump(c, () => rosters.Count > 0, ms: 15000);
         Assert.Empty(rosters[0]);
 
         c.CreateCharacter("Ann", VocationId.Ranger, 2);
-        Pump(c, () => rosters.Count > 1);
+        ServerTests.Pump(c, () => rosters.Count > 1, ms: 15000);
         c.SelectCharacter(rosters[^1].Single().CharacterId);
-        Pump(c, () => c.Latest?.Entities.Any(e => e.Id == c.LocalId) == true);
+        ServerTests.Pump(c, () => c.Latest?.Entities.Any(e => e.Id == c.LocalId) == true, ms: 15000);
         Assert.Equal((ClientPhase.InWorld, "verdant_vale"), (c.Phase, c.MapName));
         Assert.True(host.WaitFor("Ann entered verdant_vale", 10), host.Output);
     }

@@ -29,7 +29,7 @@ public class ServerTests
     }
 
     /// <summary>Runs the client's Update in real time until <paramref name="until"/> holds.</summary>
-    private static void Pump(GameClient c, Func<bool> until, Func<int, InputCmd>? input = null, int ms = 10000)
+    internal static void Pump(GameClient c, Func<bool> until, Func<int, InputCmd>? input = null, int ms = 10000)
     {
         var sw = Stopwatch.StartNew();
         double last = 0;
