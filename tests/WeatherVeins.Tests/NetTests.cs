@@ -2,6 +2,9 @@ using System.Diagnostics;
 using Cross_platform.Game.UI;
 using Cross_platform.Net;
 using Cross_platform.Shared.Enums;
+using Cross_platform.Shared.Packets;
+using Cross_platform.Shared.Protocol;
+using Cross_platform.Sim.Core;
 using Xunit;
 
 namespace Cross_platform.Tests;
@@ -23,6 +26,26 @@ public class NetTests
 
     private static (bool, TransportEvent) Poll(IServerTransport s) => (s.Poll(out var e), e);
     private static (bool, TransportEvent) Poll(IClientTransport c) => (c.Poll(out var e), e);
+
+    [Fact]
+    public void Codec_RoundTripsEveryPacketKind_WithTheFieldsOfItsStructs()
+    {
+        Assert.True(PacketCodec.PacketTypes.Count >= 25);
+        foreach (var type in PacketCodec.PacketTypes)
+        {
+            var bytes = PacketCodec.Encode((IPacket)Activator.CreateInstance(type)!);
+            var back = PacketCodec.Decode(bytes);
+            Assert.IsType(type, back);
+            Assert.Equal(bytes, PacketCodec.Encode(back));
+        }
+
+        var input = new CtsInputPacket { Inputs = { new InputCmd { Tick = 7, Move = new(0.5f, -1f), CastSlot = 2, CastTarget = 9 } } };
+        var cmd = Assert.IsType<CtsInputPacket>(PacketCodec.Decode(PacketCodec.Encode(input))).Inputs.Single();
+        Assert.Equal((7u, new System.Numerics.Vector2(0.5f, -1f), (sbyte)2, 9u), (cmd.Tick, cmd.Move, cmd.CastSlot, cmd.CastTarget));
+        var snap = new StcSnapshotPacket { Snapshot = { Tick = 3, Entities = { new SnapshotEntity { Id = 4, Name = "Keeper", Position = new(1, 2, 3), IsNpc = true } } } };
+        var e = Assert.IsType<StcSnapshotPacket>(PacketCodec.Decode(PacketCodec.Encode(snap))).Snapshot.Entities.Single();
+        Assert.Equal((4u, "Keeper", new System.Numerics.Vector3(1, 2, 3), true), (e.Id, e.Name, e.Position, e.IsNpc));
+    }
 
     [Fact]
     public void Loopback_TwoClientsConnect_AndMessagesArriveInOrderBothWays()
