@@ -96,6 +96,26 @@ public class ServerTests
     }
 
     [Fact]
+    public void AttackingAUnitInRange_DamagesItUntilItDies_AndGivesXp()
+    {
+        using var server = new LocalServer(null, fixedStart: true);
+        var (c, rosters, _) = SignIn(server, "fighter", "pw");
+        using var _c = c;
+        CreateAndEnter(c, rosters, "Fighter");
+        var at = ServerPosition(c) + new Vector3(1.5f, 0f, 0f);
+        server.Host.Post(h => h.Zone.SpawnTestUnit("hare", at, 1));
+        Pump(c, () => c.Latest!.Entities.Any(e => e.Kind != EntityKind.Player && Vector3.Distance(e.Position, at) < 1f));
+        uint hare = c.Latest!.Entities.First(e => e.Kind != EntityKind.Player && Vector3.Distance(e.Position, at) < 1f).Id;
+        var events = new List<SimEvent>();
+        c.SimEvents += events.AddRange;
+
+        Pump(c, () => events.Any(e => e.Type == SimEventType.Death && e.B == hare),
+            t => InputCmd.Empty((uint)t) with { Attack = true, AttackTarget = hare }, ms: 20000);
+        Assert.Contains(events, e => e.Type == SimEventType.Damage && e.A == c.LocalId && e.B == hare);
+        Pump(c, () => c.Latest!.Owner?.Xp > 0);
+    }
+
+    [Fact]
     public void SecondSignIn_WithAnotherPassword_IsRefused_WithAMessage()
     {
         using var server = new LocalServer(null, fixedStart: true);
