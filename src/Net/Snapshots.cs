@@ -48,32 +48,6 @@ public struct SnapshotProjectile
     public int DetonateTick;
 }
 
-/// <summary>A capture flag. The snapshot carries none yet; the name is kept for the client's alias.</summary>
-public struct SnapshotFlag
-{
-}
-
-/// <summary>A dynamic zone. The snapshot carries none yet; the name is kept for the client's alias.</summary>
-public struct SnapshotZone
-{
-}
-
-/// <summary>NPC extras. The snapshot carries none yet; the name is kept for the client's alias.</summary>
-public struct SnapshotNpc
-{
-}
-
-/// <summary>A loot drop; drops travel as StcLootSpawnedPacket instead. The name is kept for the
-/// client's alias.</summary>
-public struct SnapshotLoot
-{
-}
-
-/// <summary>An arena power-up. The snapshot carries none yet; the name is kept for the client's alias.</summary>
-public struct SnapshotPowerUp
-{
-}
-
 /// <summary>The state only the owning client sees: progress, potions, statuses, cooldowns.</summary>
 public sealed class OwnerState
 {
