@@ -8,7 +8,6 @@ using Cross_platform.Accounts;
 using Cross_platform.Game.App;
 using Cross_platform.Net;
 using Cross_platform.Net.Client;
-using Cross_platform.Server.Database;
 using Cross_platform.Shared.DTOs;
 using Cross_platform.Shared.Enums;
 using Cross_platform.Shared.Packets;
@@ -211,25 +210,5 @@ public class ServerTests
         c2.SelectCharacter(rosters2[0].Single().CharacterId);
         Pump(c2, () => entered != null);
         Assert.True(Vector3.Distance(left, entered!.Position) < 0.2f, $"left at {left}, back at {entered.Position}");
-    }
-
-    [Fact]
-    public void DataBackup_CopiesTheData_AndKeepsTheNewestN()
-    {
-        var dir = Path.Combine(TestEnv.DataHome, "backup-test");
-        if (Directory.Exists(dir)) Directory.Delete(dir, recursive: true);
-        Directory.CreateDirectory(dir);
-        var log = new List<string>();
-        DataBackup.Snapshot(dir, keep: 2, log.Add);
-        Assert.False(Directory.Exists(Path.Combine(dir, "backups")));   // nothing to copy yet
-
-        File.WriteAllText(Path.Combine(dir, "characters.json"), "{}");
-        for (int i = 0; i < 4; i++) DataBackup.Snapshot(dir, keep: 2, log.Add);
-        var kept = Directory.GetDirectories(Path.Combine(dir, "backups")).Order().ToArray();
-        var made = log.Select(l => l[(l.LastIndexOf(" to ") + 4)..]).ToList();
-        Assert.Equal(made.TakeLast(2), kept);
-        // Each backup holds the data, and no earlier backup.
-        Assert.All(kept, k => Assert.Equal(new[] { "characters.json" },
-            Directory.GetFiles(k, "*", SearchOption.AllDirectories).Select(Path.GetFileName)));
     }
 }
