@@ -18,15 +18,6 @@ public class NetworkPlayTests
         return ((IPEndPoint)u.Client.LocalEndPoint!).Port;
     }
 
-    private static int FreeTcpPort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
     /// <summary>A game hosting with `--listen port`, once its server takes players.</summary>
     private static GameRun Host(int port, string? dataHome = null, IDictionary<string, string>? env = null)
     {
@@ -78,7 +69,7 @@ public class NetworkPlayTests
     public void OnlineTest_AgainstTheAccountStandIn_AndAHostingGame_Passes()
     {
         int port = FreeUdpPort();
-        using var service = new AccountService(FreeTcpPort(), [("Dev", "127.0.0.1", port)], []);
+        using var service = new AccountService(AccountTests.FreePort(), [("Dev", "127.0.0.1", port)], []);
         using var host = Host(port, env: new Dictionary<string, string> { ["WV_ACCOUNT_SERVICE"] = service.BaseUrl });
         var (exit, output) = GameRun.Run(["--online-test", service.BaseUrl, "ann", "pw"], 120);
         Assert.True(exit == 0, output);

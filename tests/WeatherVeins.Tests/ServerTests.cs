@@ -1,7 +1,5 @@
 using System.Diagnostics;
-using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Numerics;
 using System.Text.Json;
 using Cross_platform.Accounts;
@@ -134,10 +132,7 @@ public class ServerTests
     [Fact]
     public async Task TicketSignIn_IsRedeemedAtTheAccountService_AndASpentTicketIsRefused()
     {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
+        int port = AccountTests.FreePort();
         using var service = new AccountService(port, Array.Empty<(string, string, int)>(), Array.Empty<(string, string)>());
         Environment.SetEnvironmentVariable("WV_ACCOUNT_SERVICE", $"http://127.0.0.1:{port}");
         try
