@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using Cross_platform.Game.App;
 using Cross_platform.Game.Audio;
 using Cross_platform.Game.Capture;
 using Cross_platform.Game.Input;
@@ -405,7 +406,7 @@ public sealed partial class GameplayScreen : ICaptureContext, IDisposable, IWorl
                 case SimEventType.Damage:
                     var dc = ev.B == me ? new Color(255, 80, 70) : ev.A == me ? Color.White : new Color(200, 200, 200) * 0.8f;
                     float ds = ev.B == me || ev.A == me ? 1.05f : 0.75f;
-                    _fx.FloatText(ev.Position.ToXna(), $"{ev.Value:0}", dc, ds);
+                    if (SettingsStore.Current.ShowDamageNumbers) _fx.FloatText(ev.Position.ToXna(), $"{ev.Value:0}", dc, ds);
                     if (_views.Get(ev.B) is { } hf) hf.HitFlash = 1f;
                     _fx.Ring(ev.Position.ToXna() - new Vector3(0, AutoPickupRange, 0), Palette.ForAbility(ev.Ability), 0.8f, 0.25f);
                     break;

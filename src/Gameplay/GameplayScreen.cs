@@ -100,7 +100,7 @@ public sealed partial class GameplayScreen : ICaptureContext, IDisposable, IWorl
     Vector3 _pCastAim;
     uint _pCastTarget;
 
-    bool _showHelp = true;
+    bool _showHelp = SettingsStore.Current.ShowHelpOnStart;
     double _helpUntil = 12;
     bool _showDebug;
     double _time;
