@@ -43,6 +43,12 @@ public sealed class InventoryScreen : PanelScreen
     /// event and cleared once Layout has rebuilt.
     /// </summary>
     private bool _dirty = true;
+    /// <summary>
+    /// The last focused cell. Moving onto a button or pressing it gives the button the focus, so
+    /// the buttons and the card act on this cell while a button (or nothing) has it.
+    /// </summary>
+    private ItemSlot _lastSlot;
+    private ItemSlot Selected => W.Focused as ItemSlot ?? _lastSlot;
 
     public InventoryScreen(MenuFlow flow, GameClient client) : base(flow)
     {
@@ -74,9 +80,9 @@ public sealed class InventoryScreen : PanelScreen
 
         _primary = W.Add(new Button("Equip", () =>
         {
-            // The primary button just reruns the focused cell's own action, so a click, a
+            // The primary button just reruns the selected cell's own action, so a click, a
             // right-click and Enter all go through Unequip or UseBag.
-            if (W.Focused is ItemSlot s) s.OnUse?.Invoke();
+            Selected?.OnUse?.Invoke();
         }, ButtonStyle.Primary));
         _drop = W.Add(new Button("Drop", AskDrop, ButtonStyle.Danger));
         _close = W.Add(new Button("Close", Close));
@@ -165,18 +171,18 @@ public sealed class InventoryScreen : PanelScreen
     /// <summary>Takes off whatever is worn in that slot.</summary>
     public void UnequipSlot(EquipmentSlot slot) => Unequip(slot);
 
-    /// <summary>Asks before dropping the whole focused bag stack on the ground.</summary>
+    /// <summary>Asks before dropping the whole selected bag stack on the ground.</summary>
     private void AskDrop()
     {
-        // This is -1 when a gear cell or a button has focus, and BagItem then returns null, so
-        // nothing is asked.
-        int cell = System.Array.IndexOf(_bag, W.Focused as ItemSlot);
+        // This is -1 when a gear cell is selected, and BagItem then returns null, so nothing is
+        // asked.
+        ItemSlot back = Selected;
+        int cell = System.Array.IndexOf(_bag, back);
         ItemDto it = BagItem(cell);
         if (it == null) return;
         string what = it.Count > 1 ? $"all {it.Count} {it.Name}" : it.Name;
-        // Focus is put back after the dialog is pushed, so closing the dialog returns to the same
-        // cell.
-        var back = W.Focused;
+        // Focus is put back on the cell after the dialog is pushed, so closing the dialog returns
+        // to it.
         Flow.PushInGame(new ConfirmDialog(Flow, "Drop item?",
             $"Drop {what} on the ground? Anyone nearby can pick it up; click it to take it back.",
             "Drop", () => _client.DropItem(it.Id, it.Count), true));
@@ -249,9 +255,10 @@ public sealed class InventoryScreen : PanelScreen
         // Two buttons everywhere, so the guide's column never changes width under the cursor:
         // Equip/Drop in the bag, Unequip/Drop on the gear, Use/inert otherwise.
         _primary.Visible = _drop.Visible = true;
+        if (W.Focused is ItemSlot f) _lastSlot = f;
 
-        int gearIdx = System.Array.IndexOf(_equip, W.Focused as ItemSlot);
-        int bagIdx = System.Array.IndexOf(_bag, W.Focused as ItemSlot);
+        int gearIdx = System.Array.IndexOf(_equip, Selected);
+        int bagIdx = System.Array.IndexOf(_bag, Selected);
 
         if (gearIdx >= 0)
         {
@@ -274,8 +281,8 @@ public sealed class InventoryScreen : PanelScreen
             }
         }
         // This also covers empty bag cells and items without a definition, since those fall
-        // through from above. When a button has focus, the previous labels are left as they were.
-        if (W.Focused is ItemSlot) { _primary.Enabled = _drop.Enabled = false; _primary.Text = "-"; }
+        // through from above. With nothing selected, the previous labels are left as they were.
+        if (Selected != null) { _primary.Enabled = _drop.Enabled = false; _primary.Text = "-"; }
     }
 
     // ---- drawing --------------------------------------------------------
@@ -408,8 +415,8 @@ public sealed class InventoryScreen : PanelScreen
 
         // Comparison: the focused item against what is already worn in that slot.
         var detailRect = new Rectangle(detail.X, detail.Y, detail.Width, _primary.Bounds.Y - ui.Px(12) - detail.Y);
-        int gi = System.Array.IndexOf(_equip, W.Focused as ItemSlot);
-        int bi = System.Array.IndexOf(_bag, W.Focused as ItemSlot);
+        int gi = System.Array.IndexOf(_equip, Selected);
+        int bi = System.Array.IndexOf(_bag, Selected);
         if (gi >= 0)
         {
             ItemDef d = Worn((EquipmentSlot)gi);
