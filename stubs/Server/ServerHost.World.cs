@@ -33,8 +33,7 @@ public sealed partial class ServerHost
         s.Inputs.Clear();
         s.AckTick = 0;
         PushState(s);
-        var kit = e.Kit.Select((id, slot) => e.AbilityAt(slot)?.Id ?? id).ToArray();
-        s.Send(new StcEnterWorldPacket { MapName = zone.MapName, LocalId = e.Id, Kit = kit, ServerTick = _tick, Position = feet });
+        s.Send(new StcEnterWorldPacket { MapName = zone.MapName, LocalId = e.Id, Kit = e.Kit, ServerTick = _tick, Position = feet });
         foreach (var d in zone.World.Loot) s.Send(SimWorld.LootPacket(d));
     }
 

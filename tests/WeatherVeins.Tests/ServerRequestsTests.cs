@@ -138,6 +138,24 @@ public sealed class ServerRequestsTests : IDisposable
     }
 
     [Fact]
+    public void KitSlot0_FollowsTheWornWeapon_AndUnequippingGivesBackTheKitsOwn()
+    {
+        var (c, _) = Enter("Swapper");
+        ushort own = Archetypes.Get(Archetypes.ForVocation(VocationId.Knight))!.Kit[0];
+        Assert.Equal(own, c.LocalKit[0]);
+        c.Chat("/give hunters_bow 1");
+        Pump(() => Count(c, "hunters_bow") == 1);
+
+        c.EquipItem("hunters_bow");
+        Pump(() => c.Character!.EquippedItems.ContainsKey((int)EquipmentSlot.Hands));
+        Assert.Equal(Items.Get("hunters_bow")!.BasicAttack, c.LocalKit[0]);
+
+        c.UnequipItem(EquipmentSlot.Hands);
+        Pump(() => !c.Character!.EquippedItems.ContainsKey((int)EquipmentSlot.Hands));
+        Assert.Equal(own, c.LocalKit[0]);
+    }
+
+    [Fact]
     public void Quest_Accepted_TalkedThrough_AndTurnedIn_PaysItsReward()
     {
         var (c, _) = Enter("Errand");

@@ -7,6 +7,7 @@ using Cross_platform.Shared.DTOs;
 using Cross_platform.Shared.Enums;
 using Cross_platform.Shared.Packets;
 using Cross_platform.Shared.Protocol;
+using Cross_platform.Sim.Content;
 using Cross_platform.Sim.Core;
 using Cross_platform.Sim.Movement;
 using Cross_platform.Sim.World;
@@ -102,8 +103,10 @@ public sealed class GameClient : IDisposable
     public CharacterFullStateDto? Character { get; private set; }
     /// <summary>Your entity's id; 0 before the world.</summary>
     public uint LocalId { get; private set; }
-    /// <summary>Ability ids per action slot: 0 basic attack, 1-4 abilities, 5 blink.</summary>
+    /// <summary>Ability ids per action slot: 0 basic attack (the worn weapon's, else the kit's), 1-4 abilities, 5 blink.</summary>
     public ushort[] LocalKit { get; private set; } = Array.Empty<ushort>();
+    /// <summary>The kit as the enter-world packet gave it.</summary>
+    private ushort[] _kit = Array.Empty<ushort>();
     public string MapName { get; private set; } = "";
     /// <summary>The current zone's map, loaded through MapRegistry.</summary>
     public MapRegistry.LoadedMap? Map { get; private set; }
@@ -368,6 +371,7 @@ public sealed class GameClient : IDisposable
                 break;
             case StcCharacterStatePacket p:
                 Character = p.Character;
+                UpdateKit();
                 InventoryChanged?.Invoke(p.Character);
                 break;
             case StcEnterWorldPacket p:
@@ -437,7 +441,8 @@ public sealed class GameClient : IDisposable
             MapName = p.MapName;
         }
         LocalId = p.LocalId;
-        LocalKit = p.Kit;
+        _kit = p.Kit;
+        UpdateKit();
         Predicted = _previous = MoverState.At(p.Position);
         LocalRenderPosition = p.Position;
         _renderError = Vector3.Zero;
@@ -453,6 +458,16 @@ public sealed class GameClient : IDisposable
         _tickAccumulator = 0;
         Phase = ClientPhase.InWorld;
         EnteredWorld?.Invoke(p);
+    }
+
+    /// <summary>Slot 0 follows the server's rule: the worn weapon's BasicAttack, else the kit's own.</summary>
+    private void UpdateKit()
+    {
+        var kit = (ushort[])_kit.Clone();
+        if (kit.Length > 0 && Character?.EquippedItems.TryGetValue((int)EquipmentSlot.Hands, out var w) == true
+            && Items.Get(w.Id) is { BasicAttack: > 0 } weapon)
+            kit[0] = weapon.BasicAttack;
+        LocalKit = kit;
     }
 
     private void OnSnapshot(StcSnapshotPacket p)

@@ -28,7 +28,8 @@ public sealed class StcEnterWorldPacket : IPacket
     /// <summary>The name MapRegistry.Load takes.</summary>
     public string MapName { get; set; } = "";
     public uint LocalId { get; set; }
-    /// <summary>Ability ids per action slot: 0 basic attack, 1-4 abilities, 5 blink.</summary>
+    /// <summary>Ability ids per action slot as the kit has them: 0 the bare-handed attack (a worn
+    /// weapon's BasicAttack takes its place), 1-4 abilities, 5 blink.</summary>
     public ushort[] Kit { get; set; } = Array.Empty<ushort>();
     /// <summary>The server tick when this was sent.</summary>
     public int ServerTick { get; set; }
