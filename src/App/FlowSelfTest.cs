@@ -33,6 +33,7 @@ public sealed class FlowSelfTest
     private bool _abandonSent;
     private int _step;
     private int _round;
+    private int _createRound = -1;
     private double _t;
     private double _stepStart;
     private int _herbsBefore;
@@ -195,11 +196,15 @@ public sealed class FlowSelfTest
                 if (_menu.TopScreen is not (CharacterSelectScreen or CharacterCreateScreen) || _menu.Characters == null)
                     return;
                 var characters = _menu.Characters;
-                // With no characters, a create is requested and the step repeats until the list
-                // has one. Entry always uses the first character.
+                // With no characters, one create is requested per round and the step repeats until
+                // the list has one. Entry always uses the first character.
                 if (characters.Characters.Count == 0)
                 {
-                    characters.Create("Flowtester", VocationId.Ranger, 0);
+                    if (_createRound != _round)
+                    {
+                        _createRound = _round;
+                        characters.Create("Flowtester", VocationId.Ranger, 0);
+                    }
                     return;
                 }
                 Console.WriteLine($"[FlowTest] character select shows {characters.Characters.Count} hero(es); entering as {characters.Characters[0].Name}");

@@ -153,7 +153,7 @@ public sealed class MenuFlow : IDisposable
 
     public void ShowMessage(string title, string message, bool inGame = false)
     {
-        var d = new MessageDialog(this, title, message, null, error: true);
+        var d = new MessageDialog(this, title, message, null, error: false);
         if (inGame) _inGame.Push(d); else _menu.Push(d);
     }
 

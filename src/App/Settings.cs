@@ -38,8 +38,9 @@ public sealed class GameSettings
         // MemberwiseClone copies every value field, and the strings are immutable, so only the
         // dictionaries could end up shared.
         var c = (GameSettings)MemberwiseClone();
-        // The bindings are the one part MemberwiseClone shallow-copies.
+        // The dictionaries are the parts MemberwiseClone shallow-copies.
         c.KeyBindings = new Dictionary<string, string>(KeyBindings);
+        c.SavedLogins = new Dictionary<string, string>(SavedLogins);
         return c;
     }
 
@@ -68,7 +69,7 @@ public sealed class GameSettings
     public string AccountName { get; set; } = "";
 
     /// <summary>
-    /// Characters known on this machine, name to password, so the server list and
+    /// Logins known on this machine, account@host:port to password hash, so the server list and
     /// the password box are ready for the account that just played rather than
     /// carrying whatever the last one was.
     /// </summary>
@@ -202,5 +203,7 @@ public static class SettingsStore
                           ? ClientDefaults.AccountServer : s.AccountServer.Trim().TrimEnd('/');
         s.OnlineAccount ??= "";
         s.OnlineRefreshToken ??= "";
+        s.KeyBindings ??= new();
+        s.SavedLogins ??= new();
     }
 }

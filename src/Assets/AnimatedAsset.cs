@@ -221,10 +221,9 @@ public sealed class AnimatedAsset : IDisposable
         e.DirectionalLight1.SpecularColor = Vector3.Zero;
         e.DirectionalLight2.Enabled = false;
         e.SpecularColor = Vector3.Zero;
-        // Fog is only switched on here, never off, so it stays on after the first foggy draw.
+        e.FogEnabled = l.FogEnabled;
         if (l.FogEnabled)
         {
-            e.FogEnabled = true;
             e.FogColor = l.FogColor;
             e.FogStart = l.FogStart;
             e.FogEnd = l.FogEnd;

@@ -23,7 +23,7 @@ public sealed class GltfModel
     public Dictionary<string, Clip> Clips = new(StringComparer.OrdinalIgnoreCase);
 
     // Images in glTF image order: a file path for external images, the raw
-    // bytes for images embedded in a buffer view.
+    // bytes for images embedded in a buffer view or a data URI.
     public List<(string? path, byte[]? pngBytes)> Images = [];
 
     public sealed class Node
@@ -101,7 +101,7 @@ public sealed class GltfModel
 
     public static GltfModel LoadGltf(string path)
     {
-        var doc = JsonDocument.Parse(File.ReadAllBytes(path));
+        using var doc = JsonDocument.Parse(File.ReadAllBytes(path));
         string dir = System.IO.Path.GetDirectoryName(path) ?? ".";
 
         // External buffers sit next to the file; data URIs carry their own.
@@ -132,7 +132,7 @@ public sealed class GltfModel
             throw new InvalidDataException("Not a GLB: " + path); // "glTF"
 
         int jsonLen = BitConverter.ToInt32(bytes, 12);
-        var doc = JsonDocument.Parse(new ReadOnlyMemory<byte>(bytes, 20, jsonLen));
+        using var doc = JsonDocument.Parse(new ReadOnlyMemory<byte>(bytes, 20, jsonLen));
 
         byte[] bin = [];
         int off = 20 + jsonLen;
@@ -261,7 +261,13 @@ public sealed class GltfModel
                 foreach (var im in Arr("images").EnumerateArray())
                 {
                     if (im.TryGetProperty("uri", out var u))
-                        m.Images.Add((System.IO.Path.Combine(_dir, Uri.UnescapeDataString(u.GetString()!)), null));
+                    {
+                        // Embedded images carry their bytes in a data URI, as buffers may.
+                        string uri = u.GetString()!;
+                        m.Images.Add(uri.StartsWith("data:")
+                            ? (null, Convert.FromBase64String(uri[(uri.IndexOf(',') + 1)..]))
+                            : (System.IO.Path.Combine(_dir, Uri.UnescapeDataString(uri)), null));
+                    }
                     else if (im.TryGetProperty("bufferView", out var view))
                         m.Images.Add((null, ViewBytes(view.GetInt32())));
                     else
@@ -313,7 +319,7 @@ public sealed class GltfModel
                 }
 
             // -------- meshes --------
-            foreach (var me in Arr("meshes").EnumerateArray())
+            foreach (var me in Indexed(_root, "meshes"))
             {
                 var prims = new List<Primitive>();
                 foreach (var p in me.GetProperty("primitives").EnumerateArray())

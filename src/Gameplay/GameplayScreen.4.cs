@@ -152,12 +152,15 @@ public sealed partial class GameplayScreen : ICaptureContext, IDisposable, IWorl
 
     SnapshotEntity? NearestBoss()
     {
+        SnapshotEntity? nearest = null;
+        float best = LabelRange;
         foreach (var e in _client.InterpolatedEntities())
         {
             if (!e.IsBoss || e.Dead) continue;
-            if (SimWorld.HorizontalDistance(e.Position, _client.Predicted.Position) < LabelRange) return e;
+            float d = SimWorld.HorizontalDistance(e.Position, _client.Predicted.Position);
+            if (d < best) { best = d; nearest = e; }
         }
-        return null;
+        return nearest;
     }
 
     void DrawSky()
@@ -231,7 +234,7 @@ public sealed partial class GameplayScreen : ICaptureContext, IDisposable, IWorl
         if (_hovered != 0 && _hovered != _locked && _hovered != target && Find(_hovered) is { } hv)
             _prims.Ring(VecConv.ToXna(hv.Position), 0.7f, 0.035f,
                 (HostileToMe(hv) ? Palette.HostileRing : hv.IsNpc ? Palette.NeutralRing : Palette.FriendlyRing) * 0.5f);
-        if (_soft != 0 && _soft != _locked && Find(_soft) is { } soft)
+        if (_soft != 0 && _soft != _locked && _soft != target && _soft != _hovered && Find(_soft) is { } soft)
         {
             float pulse = 0.55f + 0.2f * MathF.Sin((float)_time * 6f);
             var c = HostileToMe(soft) ? Palette.HostileRing : soft.IsNpc ? Palette.NeutralRing : Palette.FriendlyRing;

@@ -134,7 +134,7 @@ public sealed class InputSystem
         // runs on the raw read, so connect and disconnect events are logged even behind an
         // overlay.
         _gp = !Suppressed && windowActive ? g : default;
-        if (Suppressed)
+        if (Suppressed || IgnoreDevices)
             // Freeze the wheel, not just the buttons - per-frame wheel deltas would otherwise bank 
             // and dump the instant the overlay closes.
             _ms = new MouseState(_ms.X, _ms.Y, _pms.ScrollWheelValue,
@@ -144,7 +144,7 @@ public sealed class InputSystem
         // HELD not freshly pressed, so the player doesn't suddenly move when they open/close the
         // screen or click out of Settings holding movement. (Not while windowActive = false; keyboard
         // reads empty then and the snap is redundant.)
-        if (_wasSuppressed && !Suppressed)
+        if (_wasSuppressed && !Suppressed && !IgnoreDevices)
         {
             _pkb = _kb;
             _pgp = _gp;
@@ -152,7 +152,7 @@ public sealed class InputSystem
         }
 
         // Must be stored after the snap check, or the release edge would never be seen.
-        _wasSuppressed = Suppressed;
+        _wasSuppressed = Suppressed || IgnoreDevices;
 
         // Device = where the player's attention is; drives prompt glyphs. 
         // Stick/trigger thresholds keep the pad's resting noise from flipping it.
@@ -369,12 +369,14 @@ public sealed class InputSystem
 
     /// <summary>
     /// Binds a key to an action. Any other rebindable action that used the key takes over this action's previous
-    /// keys, so a key is never live in two places. Pad bindings are untouched. Actions left with no key fall back
+    /// keys, and a key that a fixed action uses is not taken, so a key is never live in two places. Pad bindings are untouched. Actions left with no key fall back
     /// to their defaults when the overrides are applied.
     /// </summary>
     public void SetKey(GameAction a, Keys key)
     {
         DefaultKeys();
+        // A key held by a fixed action (Quit) stays there, so the rebind is refused.
+        if (_bind.Any(kv => kv.Key != a && !Rebindable(kv.Key) && Array.IndexOf(kv.Value.Keys, key) >= 0)) return;
         Keys[] prev = _bind[a].Keys;
         // ToList copies the keys first, because _bind is written inside the loop.
         foreach (GameAction other in _bind.Keys.ToList())

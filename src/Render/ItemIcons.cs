@@ -294,8 +294,8 @@ public sealed class ItemIcons : IDisposable
         m.Box(new(0.78f, 0.62f, 0), new(shoulder, shoulder * 0.6f, 0.34f), plate ? DarkIron : body);
         if (plate)
         {
-            m.Box(new(0, 0.25f, 0.31f), new(0.45f, 0.28f, 0.04f), Iron * 0.9f);   // chest plate
-            m.Box(new(0, -0.25f, 0.31f), new(0.38f, 0.16f, 0.04f), Iron * 0.8f);  // groin plate
+            m.Box(new(0, 0.25f, 0.31f), new(0.45f, 0.28f, 0.04f), Color.Lerp(Iron, Color.Black, 0.1f));   // chest plate
+            m.Box(new(0, -0.25f, 0.31f), new(0.38f, 0.16f, 0.04f), Color.Lerp(Iron, Color.Black, 0.2f));  // groin plate
         }
         else
         {
@@ -619,7 +619,7 @@ public sealed class ItemIcons : IDisposable
                 // 55% in the base colour, and the rim is a 0.06-thick edge darkened to 80%.
                 Tri(new Vector3(0, 0.05f, 0), new Vector3(p1.X, 0, p1.Y), new Vector3(p0.X, 0, p0.Y), cC);
                 Tri(new Vector3(0, 0.05f, 0), new Vector3(p0.X * 0.55f, 0.04f, p0.Y * 0.55f), new Vector3(p1.X * 0.55f, 0.04f, p1.Y * 0.55f), col);
-                Quad(new Vector3(p0.X, 0, p0.Y), new Vector3(p1.X, 0, p1.Y), new Vector3(p1.X, -0.06f, p1.Y), new Vector3(p0.X, -0.06f, p0.Y), col * 0.8f);
+                Quad(new Vector3(p0.X, 0, p0.Y), new Vector3(p1.X, 0, p1.Y), new Vector3(p1.X, -0.06f, p1.Y), new Vector3(p0.X, -0.06f, p0.Y), Color.Lerp(col, Color.Black, 0.2f));
             }
         }
     }

@@ -91,7 +91,7 @@ public sealed class Mannequin : IDisposable
             var rune = p.Accent;
             for (int side = -1; side <= 1; side += 2)
             {
-                float ang = side < 0 ? lArm : rArm;
+                float ang = (side < 0 ? lArm : rArm) - p.Airborne * 0.6f;
                 // Same pivot and angle as the matching arm Limb, with the orb placed 0.66 down the
                 // arm, just past its 0.64 length, so it sits at the hand.
                 var o = Matrix.CreateTranslation(0, -0.66f, 0) * Matrix.CreateRotationX(ang)

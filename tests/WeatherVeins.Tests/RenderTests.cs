@@ -145,6 +145,21 @@ public sealed class RenderTests : IDisposable
     }
 
     [Fact]
+    public void GltfModel_LoadsAFileWithoutMeshes_AndKeepsADataUriImagesBytes()
+    {
+        string path = Path.Combine(_dir, "Clips.gltf");
+        File.WriteAllText(path, $$"""
+        { "asset": { "version": "2.0" }, "nodes": [ { "name": "Root" } ],
+          "images": [ { "uri": "data:image/png;base64,{{Convert.ToBase64String([1, 2, 3])}}" }, { "uri": "skin%20a.png" } ] }
+        """);
+        var m = GltfModel.Load(path);
+        Assert.Empty(m.Meshes);
+        Assert.Null(m.Images[0].path);
+        Assert.Equal(new byte[] { 1, 2, 3 }, m.Images[0].pngBytes);
+        Assert.Equal(Path.Combine(_dir, "skin a.png"), m.Images[1].path);
+    }
+
+    [Fact]
     public void Lighting_Apply_CarriesSunFillAndFog()
     {
         using var fx = new BasicEffect(_gd);

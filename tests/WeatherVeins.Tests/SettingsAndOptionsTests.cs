@@ -100,6 +100,9 @@ public class SettingsAndOptionsTests
         Assert.Equal("J", input.Glyph(GameAction.Jump, InputDevice.KeyboardMouse));
         Assert.Equal("Space", input.Glyph(GameAction.ToggleQuestLog, InputDevice.KeyboardMouse));
         Assert.False(input.Rebindable(GameAction.Quit));
+        // Quit's fixed key is not taken, so it cannot end up live in two places.
+        input.SetKey(GameAction.Jump, Keys.F10);
+        Assert.Equal("J", input.Glyph(GameAction.Jump, InputDevice.KeyboardMouse));
 
         SettingsStore.Update(x => x.KeyBindings = input.KeyOverrides(), SettingsArea.Other);
         SettingsStore.Save();

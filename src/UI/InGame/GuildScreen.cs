@@ -129,8 +129,8 @@ namespace Cross_platform.Game.UI.InGame
             }
 
             // The roster takes whatever height remains below its section header (30 px) after
-            // reserving three rows and gaps for the invite, leave and close controls.
-            _roster.Bounds = new Rectangle(body.X, body.Y + ui.Px(30), body.Width, body.Height - ui.Px(30) - rowH * 3 - gap * 3);
+            // reserving the 68 px invite box, two rows and three gaps for the leave and close controls.
+            _roster.Bounds = new Rectangle(body.X, body.Y + ui.Px(30), body.Width, body.Height - ui.Px(30) - ui.Px(68) - rowH * 2 - gap * 3);
             int y2 = _roster.Bounds.Bottom + gap;
             _inviteBox.Bounds = new Rectangle(body.X, y2, body.Width - ui.Px(140) - gap, ui.Px(68));
             // The 16 px offset lines the button up with the input part of the 68 px tall box,

@@ -372,9 +372,9 @@ public sealed class InventoryScreen : PanelScreen
         ui.Fill(figRect, UiTheme.PanelInset * 0.5f);
         if (_portrait != null)
         {
-            // Capped at the rect height, and at 1.4 times its width, so the square image stays
-            // inside a narrow rect.
-            int size = System.Math.Min(figRect.Height, (int)(figRect.Width * 1.4f));
+            // Capped at the rect height and at its width, so the square image stays inside a
+            // narrow rect.
+            int size = System.Math.Min(figRect.Height, figRect.Width);
             ui.Sb.Draw(_portrait, new Rectangle(figRect.Center.X - size / 2, figRect.Center.Y - size / 2, size, size), Color.White);
         }
 

@@ -37,10 +37,13 @@ public static class CursorSkin
             using var up = new Texture2D(gd, W, H);
             up.SetData(big);
             // Hotspot scaled along with the art.
+            var old = _cursor;
             _cursor = MouseCursor.FromTexture2D(up, 2 * k, 2 * k);
             // Only set on success; if loading fails, the next call tries again.
             _forHeight = screenHeight;
             Mouse.SetCursor(_cursor);
+            // The replaced cursor is no longer shown, so its OS handle is released.
+            old?.Dispose();
         }
         catch (Exception e) { Console.WriteLine("[UI] custom cursor unavailable: " + e.Message); }
     }

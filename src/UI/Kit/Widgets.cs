@@ -122,7 +122,8 @@ namespace Cross_platform.Game.UI.Kit
         {
             var list = Items.FindAll(w => w.Focusable);
             if (list.Count == 0) return;
-            int i = Focused == null ? -1 : list.IndexOf(Focused);
+            // With nothing focused, Tab lands on the first item and Shift-Tab on the last.
+            int i = Focused == null ? (step > 0 ? -1 : list.Count) : list.IndexOf(Focused);
             // Double modulo keeps negatives in range: from -1 with step -1 and 3 items, (-2 % 3 +
             // 3) % 3 = 1.
             i = ((i + step) % list.Count + list.Count) % list.Count;

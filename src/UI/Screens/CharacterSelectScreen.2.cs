@@ -129,9 +129,9 @@ public static class CharacterVisuals
 public sealed class CreditsScreen : MenuScreen
 {
     /// <summary>
-    /// The Back button plays the back sound itself before closing.
+    /// The Back button plays the back sound itself before closing, so its own click sound is silenced.
     /// </summary>
-    public CreditsScreen(MenuFlow flow) : base(flow) => _back = W.Add(new Button("Back", () => { flow.Ui.Play("ui_back"); Close(); }));
+    public CreditsScreen(MenuFlow flow) : base(flow) => _back = W.Add(new Button("Back", () => { flow.Ui.Play("ui_back"); Close(); }) { ClickSound = "" });
 
     private readonly Button _back;
 

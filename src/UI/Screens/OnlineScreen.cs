@@ -152,6 +152,8 @@ public sealed class OnlineScreen : MenuScreen
             _api.LogoutAsync(_session.RefreshToken);
         }
         _session = null;
+        // A background refresh still running would sign the player back in; its result is dropped.
+        _pending = null;
         SettingsStore.Update(s => s.OnlineRefreshToken = "", SettingsArea.Other);
         _status = "";
         W.Focus(_account);
@@ -257,7 +259,7 @@ public sealed class OnlineScreen : MenuScreen
         bool signedIn = _session is not null;
         bool busy = _pending is not null;
         _account.Visible = _password.Visible = _remember.Visible = _signIn.Visible = _forgot.Visible = !signedIn;
-        _server.Visible = !signedIn && (!ClientDefaults.Official || (_server.Visible && _server.Text.Length == 0));
+        _server.Visible = !signedIn && (!ClientDefaults.Official || _server.Visible);
         _signIn.Enabled = !busy;
         _signOut.Visible = signedIn;
         _create.Visible = !signedIn;
