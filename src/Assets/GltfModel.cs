@@ -112,7 +112,7 @@ public sealed class GltfModel
             {
                 string uri = b.TryGetProperty("uri", out var u) ? u.GetString() ?? "" : "";
                 if (uri.StartsWith("data:"))
-                    buffers.Add(Convert.FromBase64String(uri[(uri.IndexOf(',') + 1)..]));
+                    buffers.Add(DataUriBytes(uri));
                 else
                     buffers.Add(File.ReadAllBytes(System.IO.Path.Combine(dir, Uri.UnescapeDataString(uri))));
             }
@@ -237,6 +237,9 @@ public sealed class GltfModel
     private static float ToSrgb(float c) =>
         c <= 0.0031308f ? c * 12.92f : 1.055f * MathF.Pow(c, 1 / 2.4f) - 0.055f;
 
+    /// <summary>The base64 payload of a data URI, after its comma.</summary>
+    private static byte[] DataUriBytes(string uri) => Convert.FromBase64String(uri[(uri.IndexOf(',') + 1)..]);
+
     private sealed class Reader(JsonElement root, byte[] bin, string dir)
     {
         private readonly JsonElement _root = root;
@@ -265,7 +268,7 @@ public sealed class GltfModel
                         // Embedded images carry their bytes in a data URI, as buffers may.
                         string uri = u.GetString()!;
                         m.Images.Add(uri.StartsWith("data:")
-                            ? (null, Convert.FromBase64String(uri[(uri.IndexOf(',') + 1)..]))
+                            ? (null, DataUriBytes(uri))
                             : (System.IO.Path.Combine(_dir, Uri.UnescapeDataString(uri)), null));
                     }
                     else if (im.TryGetProperty("bufferView", out var view))
