@@ -15,7 +15,7 @@ using Microsoft.Xna.Framework.Graphics;
 
 namespace Cross_platform;
 
-public partial class Game1 : Microsoft.Xna.Framework.Game
+public partial class Game1
 {
     /// <summary>Main-menu backdrop: render the chosen map behind the menus.</summary>
     private void StartBackdrop(bool synchronous)

@@ -16,7 +16,7 @@ using Microsoft.Xna.Framework.Graphics;
 
 namespace Cross_platform;
 
-public partial class Game1
+public partial class Game1 : Microsoft.Xna.Framework.Game
 {
     public Game1(LaunchOptions opts, CaptureOptions capture)
     {
