@@ -39,7 +39,7 @@ public sealed class MenuFlow : IDisposable
     public event Action? BackToMainMenuRequested;
     public event Action? QuitRequested;
 
-    /// <summary>GameScene draws its own world to match the menu; if null we use a bare background.</summary>
+    /// <summary>Game1 draws its own world to match the menu; if null we use a bare background.</summary>
     public Action<GameTime>? DrawBackground { get; set; }
     public IPreviewRenderer? Preview { get; set; }
 
@@ -75,7 +75,7 @@ public sealed class MenuFlow : IDisposable
     public bool NpcDialogOpen => _inGame.Top is NpcDialogScreen;
 
     public UiScreen? InGameTop => _inGame.Top;
-    /// <summary>True when a screen or the chat box wants the next key; GameScene ignores hotkeys while set.</summary>
+    /// <summary>True when a screen or the chat box wants the next key; Game1 ignores hotkeys while set.</summary>
     public bool CapturesGameplayInput => InGameMenuOpen || Chat.CapturesKeyboard;
     private readonly AudioSystem? _audio;
     public ChatBox Chat { get; } = new();
@@ -472,7 +472,7 @@ public sealed class MenuFlow : IDisposable
         ShowLoading("Entering the world", cancellable: false);
     }
 
-    /// <summary>GameScene's wire handler ran (the world snapshot landed). Drop the menu stack and go.</summary>
+    /// <summary>Game1's wire handler ran (the world snapshot landed). Drop the menu stack and go.</summary>
     public void OnEnteredWorld()
     {
         DetachSelect();
@@ -572,7 +572,7 @@ public sealed class MenuFlow : IDisposable
         LastGameTime = gt;
         Ui.Tick(gt);
         Ui.Input.Update(windowActive, Ui.Dt);
-        // GameScene digests network packets inside its own Update, which runs after ours — so on the
+        // Game1 digests network packets inside its own Update, which runs after ours — so on the
         // tick the link lands the client is still parked in Connecting. Send login on the next one,
         // once the phase has moved; checking in Draw instead could send it twice (a second SignIn
         // spawns an empty second avatar).
@@ -688,7 +688,7 @@ public sealed class MenuFlow : IDisposable
         Chat.Update(Ui);
     }
 
-    /// <summary>Set by GameScene: true while gameplay wants Escape for itself (pending ability).</summary>
+    /// <summary>Set by Game1: true while gameplay wants Escape for itself (pending ability).</summary>
     public Func<bool>? GameplayWantsEscape { get; set; }
 
     public void DrawInGame(GameTime gt)
