@@ -20,7 +20,7 @@ public partial class Game1
     private string AccountName()
     {
         if (_opts.FlowTest)
-            return "flowtest";
+            return FlowSelfTest.Account;
         var saved = SettingsStore.Current.AccountName;
         // A blank saved name falls back to the command-line user, then "player".
         return string.IsNullOrWhiteSpace(saved) ? _opts.User ?? "player" : saved;
