@@ -334,7 +334,7 @@ public sealed class FlowSelfTest
                     return;
                 }
                 if (_round == 0)
-                    Console.WriteLine("[FlowTest] PvP screen opened; M15 panel checks done");
+                    Console.WriteLine("[FlowTest] PvP screen opened; panel checks done");
                 _menu.ClosePauseMenu();
                 if (_round == 0)
                 {
