@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using Velopack;
-using VpUpdateInfo = Velopack.UpdateInfo;
 
 namespace Cross_platform.Game.App;
 
