@@ -408,7 +408,7 @@ public sealed partial class GameplayScreen : ICaptureContext, IDisposable, IWorl
                     float ds = ev.B == me || ev.A == me ? 1.05f : 0.75f;
                     if (SettingsStore.Current.ShowDamageNumbers) _fx.FloatText(ev.Position.ToXna(), $"{ev.Value:0}", dc, ds);
                     if (_views.Get(ev.B) is { } hf) hf.HitFlash = 1f;
-                    _fx.Ring(ev.Position.ToXna() - new Vector3(0, AutoPickupRange, 0), Palette.ForAbility(ev.Ability), 0.8f, 0.25f);
+                    _fx.Ring(ev.Position.ToXna() - new Vector3(0, 1.8f, 0), Palette.ForAbility(ev.Ability), 0.8f, 0.25f);
                     break;
                 case SimEventType.CastFailed:
                     if (ev.A != me) break;
@@ -435,13 +435,13 @@ public sealed partial class GameplayScreen : ICaptureContext, IDisposable, IWorl
                     }
                     else if (ev.A == me)
                         _hud.Message($"You killed {victim}.", new Color(255, 220, 120));
-                    _fx.Flash(ev.Position.ToXna(), new Color(120, MoveStallLimitTicks, MoveStallLimitTicks), 1.2f, 0.6f);
+                    _fx.Flash(ev.Position.ToXna(), new Color(120, 20, 20), 1.2f, 0.6f);
                     // Clears the lock when the locked entity dies so later casts do not aim at a
                     // corpse.
                     if (_locked == ev.B) _locked = 0;
                     break;
                 case SimEventType.Dash:
-                    _fx.Flash(ev.Position.ToXna(), Palette.ForAbility(6), 1.0f, MoveArriveRadius);
+                    _fx.Flash(ev.Position.ToXna(), Palette.ForAbility(6), 1.0f, 0.3f);
                     break;
                 case SimEventType.Blink:
                     _fx.Flash(ev.Position.ToXna(), Palette.ForAbility(ev.Ability), ev.Value, 0.45f);
@@ -454,7 +454,7 @@ public sealed partial class GameplayScreen : ICaptureContext, IDisposable, IWorl
                     break;
                 case SimEventType.PortalUsed:
                     if (ev.Reason == 1)
-                        _fx.Ring(ev.Position.ToXna(), Palette.ForAbility(ev.Ability) * 0.8f, 0.6f, MoveArriveRadius);
+                        _fx.Ring(ev.Position.ToXna(), Palette.ForAbility(ev.Ability) * 0.8f, 0.6f, 0.3f);
                     break;
                 case SimEventType.Respawn:
                     if (ev.A == me)
@@ -464,9 +464,9 @@ public sealed partial class GameplayScreen : ICaptureContext, IDisposable, IWorl
                     // Gains under 1 are not shown, since "{0:0}" would print them as +0 or +1.
                     if (ev.Value < 1f) break;
                     bool mine = ev.A == me || ev.B == me;
-                    _fx.FloatText(ev.Position.ToXna() + Vector3.Up * MoveArriveRadius, $"+{ev.Value:0}",
+                    _fx.FloatText(ev.Position.ToXna() + Vector3.Up * 0.3f, $"+{ev.Value:0}",
                         new Color(110, 240, 140) * (mine ? 1f : 0.75f), scale: mine ? 1f : 0.75f);
-                    _fx.Ring(ev.Position.ToXna() - new Vector3(0, AutoPickupRange, 0), new Color(110, 240, 160), 0.7f, WaypointReach);
+                    _fx.Ring(ev.Position.ToXna() - new Vector3(0, 1.8f, 0), new Color(110, 240, 160), 0.7f, 0.35f);
                     break;
             }
         }

@@ -28,7 +28,7 @@ public sealed partial class GameplayScreen : ICaptureContext, IDisposable, IWorl
         // The whole server world, from ground-truth snapshots — the same dots any
         // client renders third-person.
         foreach (var e in _client.InterpolatedEntities())
-            _prims.Column(e.Position.ToXna(), 0.45f, AutoPickupRange, Color.Lime * 0.15f, 12);
+            _prims.Column(e.Position.ToXna(), 0.45f, 1.8f, Color.Lime * 0.15f, 12);
 
         // Red ring at the predicted local position; the lime columns above are server positions,
         // so a gap shows prediction drift.
@@ -299,7 +299,7 @@ public sealed partial class GameplayScreen : ICaptureContext, IDisposable, IWorl
         }
         if (e.Kind == EntityKind.Npc) tint = new Color(200, 170, 130);
         // Only players carry their equipped weapon.
-        return new Look(model, AutoPickupRange * (def?.Scale ?? 1f), tint,
+        return new Look(model, 1.8f * (def?.Scale ?? 1f), tint,
             e.Kind == EntityKind.Player ? e.Weapon : (ushort)0);
     }
 
@@ -361,8 +361,8 @@ public sealed partial class GameplayScreen : ICaptureContext, IDisposable, IWorl
             var top = (b.Max.Y - b.Min.Y) * p.Scale;
             // Half the wider horizontal extent, cut to 85%: a 4-wide tree at scale 1 gives 1.7.
             var half = MathF.Max(b.Max.X - b.Min.X, b.Max.Z - b.Min.Z) * 0.5f * p.Scale * 0.85f;
-            // Canopies narrower than MoveArriveRadius are too small to bother shading.
-            if (half < MoveArriveRadius) continue;
+            // Canopies narrower than 0.3 are too small to bother shading.
+            if (half < 0.3f) continue;
             // Put the pool up into the leaves rather than beside the trunk.
             var y = p.Position.Y + MathF.Max(half, top * 0.62f);
             result.Add(new Cross_platform.Game.Render.ShadowBlob(
@@ -388,8 +388,8 @@ public sealed partial class GameplayScreen : ICaptureContext, IDisposable, IWorl
 
         // Trees along all four boundary walls, each spot picking its own species.
         var wall = new[] { "nature/Tree", "nature/Tree_2", "nature/Pine", "nature/Pine_3", "nature/Twisted_Tree" };
-        // Trees are spaced NpcTalkRange apart along each wall, 1.6 in from the 0 and 94.4 edges.
-        for (float v = 2; v < 94; v += NpcTalkRange)
+        // Trees are spaced 3.5 apart along each wall, 1.6 in from the 0 and 94.4 edges.
+        for (float v = 2; v < 94; v += 3.5f)
         {
             foreach (var pos in new System.Numerics.Vector3[] { new(v, 0, 1.6f), new(1.6f, 0, v), new(v, 0, 94.4f), new(94.4f, 0, v) })
             {
@@ -398,7 +398,7 @@ public sealed partial class GameplayScreen : ICaptureContext, IDisposable, IWorl
                 if (rng.NextDouble() < 0.25d) continue; // a few gaps — a wall with holes reads better
                 var kind = wall[rng.Next(wall.Length)];
                 list.Add(new PropPlacement(kind, pos, (float)(rng.NextDouble() * Math.PI * 2),
-                    (kind.Contains("Twisted") ? 0.45f : 0.9f) + (float)rng.NextDouble() * MoveArriveRadius, ColliderShape.Cylinder));
+                    (kind.Contains("Twisted") ? 0.45f : 0.9f) + (float)rng.NextDouble() * 0.3f, ColliderShape.Cylinder));
             }
         }
 
@@ -412,8 +412,8 @@ public sealed partial class GameplayScreen : ICaptureContext, IDisposable, IWorl
             // A point inside any of these boxes is dropped, not moved, so fewer than 400 pieces
             // get placed.
             if (pos.X is > 8 and < 45 && pos.Z is > 8 and < 42) continue;  // bonfire ring
-            if (pos.X is > ViewRadius and < 90 && pos.Z is > 15 and < LabelRange) continue; // west lane approach
-            if (pos.X is > SweepRadius and < 35 && pos.Z is > 58 and < 82) continue; // both campfires
+            if (pos.X is > 55 and < 90 && pos.Z is > 15 and < 30) continue; // west lane approach
+            if (pos.X is > 10 and < 35 && pos.Z is > 58 and < 82) continue; // both campfires
             if (pos.X is > 46 and < 80 && pos.Z is > 58 and < 82) continue; // dummy row
             if (pos.X is > 74 and < 94 && pos.Z is > 42 and < 88) continue; // north post + ruins
             list.Add(new PropPlacement(ground[rng.Next(ground.Length)], pos,

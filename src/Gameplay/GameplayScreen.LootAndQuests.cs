@@ -118,7 +118,7 @@ public sealed partial class GameplayScreen : ICaptureContext, IDisposable, IWorl
     /// Used by the empty-screen CI and teleport-free automation.
     /// </summary>
     public void DropLootNearby(string itemKey)
-        => SpawnLoot(LocalRenderPos + new Vector3(NpcTalkRange, 0, 0), itemKey);
+        => SpawnLoot(LocalRenderPos + new Vector3(3.5f, 0, 0), itemKey);
 
     /// <summary>Loot button: sweep the drops around you.</summary>
     public void PressLoot() => StartSweep();

@@ -266,11 +266,10 @@ public sealed partial class GameplayScreen : ICaptureContext, IDisposable, IWorl
     public void AimAbility(int slot, Vector3 aimPoint) { _captureAim = aimPoint; _aimingSlot = slot; }
     public void CastAbility(int slot, Vector3 aimPoint) { _captureAim = aimPoint; _aimValid = true; _aim = aimPoint; QueueCast(slot); }
     /// <summary>
-    /// Waits MoveStallLimitTicks frames before the tap acts; the constant is borrowed here only as
-    /// a frame count.
+    /// Waits 20 frames before the tap acts.
     /// </summary>
-    public void GamepadTap(int slot, Vector3 lookToward) => _captureTap = (slot, lookToward, MoveStallLimitTicks);
-    public void GamepadFlick(Vector2 stick, int times) => _captureFlick = (stick, times, MoveStallLimitTicks);
+    public void GamepadTap(int slot, Vector3 lookToward) => _captureTap = (slot, lookToward, 20);
+    public void GamepadFlick(Vector2 stick, int times) => _captureFlick = (stick, times, 20);
     public void TalkToNearestNpc(int chooseOption = -1) => _captureTalk = (chooseOption, 15);
     public void ClickMove(Vector3 at) => SetMoveGoal(at, force: true);
     public void OpenPanel(int index) => PendingPanel = index;

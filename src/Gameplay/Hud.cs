@@ -543,9 +543,9 @@ public sealed class Hud
     {
         var size = Measure(text, LootScale);
         int pad = 26;
-        int w = (int)size.X + pad + 16, h = EdgeInset;
+        int w = (int)size.X + pad + 16, h = 30;
         // The label's bottom edge sits on the anchor point, centred on it horizontally. Its height
-        // reuses EdgeInset (30 px), and the width adds room for the 26 px icon and padding.
+        // is 30 px, and the width adds room for the 26 px icon and padding.
         return new Rectangle((int)(at.X - w / 2f), (int)(at.Y - h), w, h);
     }
 
