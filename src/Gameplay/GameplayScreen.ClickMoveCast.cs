@@ -346,7 +346,7 @@ public sealed partial class GameplayScreen : ICaptureContext, IDisposable, IWorl
         if (len < _moveBestDist - 0.05f) { _moveBestDist = len; _moveStallTicks = 0; }
         else if (++_moveStallTicks > MoveStallLimitTicks)
         {
-            if (_replans < 3)
+            if (_replans < MaxReplans)
             {
                 _replans++;
                 Plan(goal);

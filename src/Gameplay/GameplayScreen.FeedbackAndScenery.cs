@@ -87,7 +87,7 @@ public sealed partial class GameplayScreen : ICaptureContext, IDisposable, IWorl
             Quests = TrackedQuests(), BagHeals = BagDrinks(false), BagManas = BagDrinks(true),
             Party = _previewParty ?? _client.PartyRoster.Where(p => p.EntityId != _client.LocalId).ToList(),
             DeathBy = _death.uid, DeathXpLost = _death.xp,
-            RespawnIn = (float)Math.Max(0, (_death.until - _client.ServerTimeEstimate) / 30d),
+            RespawnIn = (float)Math.Max(0, (_death.until - _client.ServerTimeEstimate) / SimConfig.TickRate),
             // No cursor to show when nobody's holding a mouse — a stray click would confirm an
             // aim from somewhere that has nothing to do with where the shot is going.
             Mouse = CaptureMode || _input.Device != InputDevice.KeyboardMouse ? null : _input.MousePosition,

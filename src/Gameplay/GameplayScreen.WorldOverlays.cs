@@ -83,7 +83,7 @@ public sealed partial class GameplayScreen : ICaptureContext, IDisposable, IWorl
     /// Squared distance avoids a square root; anything beyond 55 units is culled. Portal labels use
     /// a tighter 35-unit range instead.
     /// </summary>
-    bool NearView(Vector3 at) => Vector3.DistanceSquared(at, LocalRenderPos) < 55f * 55f;
+    bool NearView(Vector3 at) => Vector3.DistanceSquared(at, LocalRenderPos) < ViewRadius * ViewRadius;
     static Color PortalColor(DungeonEntranceSpawn p)
         => p.TargetZoneId == "sunken_crypt" ? new Color(120, 190, 255) : new Color(180, 255, 200);
 

@@ -366,7 +366,7 @@ public sealed partial class GameplayScreen : ICaptureContext, IDisposable, IWorl
         if (w0.WaterLevel is float wl) _water = new WaterRenderer(gd, wl, bMin, bMax);
 
         var spawn = VecConv.ToXna(client.Predicted.Position);
-        _cam = new FollowCamera(gd, spawn) { TopInset = 74 };
+        _cam = new FollowCamera(gd, spawn) { TopInset = Hud.TopPanelHeight };
         _cam.Reframe();
         _cam.ResetZoom();
         _cam.Snap(spawn, spawn.Y);

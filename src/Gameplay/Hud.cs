@@ -174,7 +174,7 @@ public sealed class Hud
                 float left = 0f;
                 float cooldown = def?.Cooldown ?? 1f;
                 if (i < m.CooldownReadyTick.Length)
-                    left = (float)Math.Max(0d, (m.CooldownReadyTick[i] - m.ServerTime) / 30d);
+                    left = (float)Math.Max(0d, (m.CooldownReadyTick[i] - m.ServerTime) / SimConfig.TickRate);
                 if (left > 0f)
                 {
                     // This is the fraction of the cooldown still to run, and the dark fill rises
@@ -229,7 +229,7 @@ public sealed class Hud
                     Blit(sb, icon, new Rectangle(r.X + 2, r.Y + 2, r.Width - 4, r.Height - 4), total > 0 ? Color.White : Color.Gray * 0.5f);
                 else
                     Blit(sb, _px, new Rectangle(r.X + 8, r.Y + 8, r.Width - 16, r.Height - 16), total > 0 ? tint : tint * 0.3f);
-                float wait = (float)Math.Max(0d, (owner.PotionReadyTick - m.ServerTime) / 30d);
+                float wait = (float)Math.Max(0d, (owner.PotionReadyTick - m.ServerTime) / SimConfig.TickRate);
                 if (wait > 0f)
                 {
                     int fillH = (int)(r.Height * Math.Clamp(wait / 10f, 0f, 1f));
@@ -299,7 +299,7 @@ public sealed class Hud
                 int s = (int)status;
                 // The status enum value indexes both the server arrays and _statusSpan.
                 // _statusSpan has 8 entries, so status values must stay below 8.
-                float left = s < until.Length ? (float)((until[s] - m.ServerTime) / 30d) : 0f;
+                float left = s < until.Length ? (float)((until[s] - m.ServerTime) / SimConfig.TickRate) : 0f;
                 if (left <= 0f)
                 {
                     // Clearing the span on expiry makes the next application start a fresh
