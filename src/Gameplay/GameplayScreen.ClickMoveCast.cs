@@ -556,8 +556,8 @@ public sealed partial class GameplayScreen : ICaptureContext, IDisposable, IWorl
         float now = (float)gt.TotalGameTime.TotalSeconds;
         // The cut-away only runs when the render target has a stencil buffer. The base pass draws
         // terrain, entities and water first so the cut-away can show them through walls.
-        bool razor = _cutaway.TargetHasStencil();
-        if (razor)
+        bool cutaway = _cutaway.TargetHasStencil();
+        if (cutaway)
         {
             Prof.Begin("cutaway-base");
             _cutaway.BeginBase(Sky);
@@ -577,7 +577,7 @@ public sealed partial class GameplayScreen : ICaptureContext, IDisposable, IWorl
         Prof.Begin("water");
         _water?.Draw(_gd, view, proj, now, _terrain.Light);
         Prof.Begin("cutaway");
-        if (razor)
+        if (cutaway)
         {
             var anchor = LocalRenderPos + new Vector3(0, 1.1f, 0);
             // The anchor sits 1.1 units above the player's feet. The callback redraws terrain and

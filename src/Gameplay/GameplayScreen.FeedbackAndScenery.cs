@@ -86,7 +86,7 @@ public sealed partial class GameplayScreen : ICaptureContext, IDisposable, IWorl
             AimingSlot = _aimingSlot, Input = _input, ShowHelp = _showHelp, ShowDebug = _showDebug,
             Quests = TrackedQuests(), BagHeals = BagDrinks(false), BagManas = BagDrinks(true),
             Party = _previewParty ?? _client.PartyRoster.Where(p => p.EntityId != _client.LocalId).ToList(),
-            DeathBy = _death.uid, DeathXpLost = _death.xp,
+            DeathBy = _death.killer, DeathXpLost = _death.xp,
             RespawnIn = (float)Math.Max(0, (_death.until - _client.ServerTimeEstimate) / SimConfig.TickRate),
             // No cursor to show when nobody's holding a mouse — a stray click would confirm an
             // aim from somewhere that has nothing to do with where the shot is going.
@@ -346,13 +346,13 @@ public sealed partial class GameplayScreen : ICaptureContext, IDisposable, IWorl
         var result = new System.Collections.Generic.List<Cross_platform.Game.Render.ShadowBlob>();
         foreach (var p in props)
         {
-            var is_tree = p.Model.ToLowerInvariant();
-            if (!(is_tree.Contains("tree") || is_tree.Contains("pine") || is_tree.Contains("birch")
-                  || is_tree.Contains("bush")))
+            var name = p.Model.ToLowerInvariant();
+            if (!(name.Contains("tree") || name.Contains("pine") || name.Contains("birch")
+                  || name.Contains("bush")))
                 continue;
             // Stumps really aren't canopied, and their names ride along.
-            if (is_tree.Contains("stump") || is_tree.Contains("trunk")
-                || is_tree.Contains("dead") || is_tree.Contains("log")) continue;
+            if (name.Contains("stump") || name.Contains("trunk")
+                || name.Contains("dead") || name.Contains("log")) continue;
             var g = lib.GetStatic(p.Model);
             // Models the library can't load are skipped, not failed.
             if (g == null) continue;

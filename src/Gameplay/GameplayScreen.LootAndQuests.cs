@@ -189,14 +189,13 @@ public sealed partial class GameplayScreen : ICaptureContext, IDisposable, IWorl
             if (Vector3.Distance(DropPos(d), me) > LabelRange) continue;
             var s = LootScreenPos(d);
             if (s == null) continue;
-            // Despite the name, true means the drop is reserved for someone else; such labels, and
-            // drops the bag has no room for, are drawn dimmed.
-            bool mine = ReservedForOther(d);
+            // A drop reserved for someone else, and one the bag has no room for, is drawn dimmed.
+            bool reserved = ReservedForOther(d);
             // Names the reserving player when known, else a generic "(reserved)".
-            var who = mine ? Find(d.ProtectedFor) is { } p ? $" ({p.Name}'s)" : " (reserved)" : "";
+            var who = reserved ? Find(d.ProtectedFor) is { } p ? $" ({p.Name}'s)" : " (reserved)" : "";
             _hud.LootLabel(_sb, s.Value, LootLabel(d) + who, RarityColor(d.Rarity),
                 ItemIcon(d.ItemKey), id == _hoveredLoot || id == _lootTarget,
-                mine || !BagHasRoom(d));
+                reserved || !BagHasRoom(d));
         }
     }
 

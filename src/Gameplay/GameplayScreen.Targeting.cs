@@ -83,9 +83,9 @@ public sealed partial class GameplayScreen
         _hovered = 0;
         // Precision aiming: the targeting reticle IS the aim point.
         if (GamepadPrecisionAiming
-            && AbilityDefs.Get(_client.LocalKit[_aimingSlot]) is { } pAg)
+            && AbilityDefs.Get(_client.LocalKit[_aimingSlot]) is { } def)
         {
-            UpdatePrecisionAim(me, pAg);
+            UpdatePrecisionAim(me, def);
             _aimValid = true;
             return;
         }

@@ -105,7 +105,7 @@ public sealed partial class GameplayScreen : ICaptureContext, IDisposable, IWorl
     bool _showDebug;
     double _time;
     float _fps;
-    (string uid, long until, int xp) _death;
+    (string killer, long until, int xp) _death;
     float _combatAge = 99f;
 
     readonly bool _ownsModels;
