@@ -173,15 +173,13 @@ public sealed partial class GameplayScreen : ICaptureContext, IDisposable, IWorl
     void UpdateChase()
     {
         if (_chaseTarget == 0) return;
-        SnapshotEntity t;
         // The chase ends as soon as the lock moves elsewhere, the target leaves the snapshot, or
         // it dies.
-        if (_locked != _chaseTarget || Find(_chaseTarget) is not { } found || found.Dead)
+        if (_locked != _chaseTarget || Find(_chaseTarget) is not { } t || t.Dead)
         {
             _chaseTarget = 0;
             return;
         }
-        t = found;
         if (!OutOfReach(t))
         {
             _chaseTarget = 0;

@@ -75,7 +75,7 @@ public sealed partial class GameplayScreen : ICaptureContext, IDisposable, IWorl
                     // Flight time in ticks comes from the ability's Delay, or 1 when the
                     // definition is missing, and is held at least 1 so the progress division never
                     // divides by zero.
-                    float flightDur = MathF.Max(1f, (float)SimConfig.Ticks(ab?.Delay ?? 1f));
+                    float flightDur = MathF.Max(1f, SimConfig.Ticks(ab?.Delay ?? 1f));
                     // Progress runs from 0 at launch to 1 at detonation; for example, with a
                     // 20-tick flight and 5 ticks left it is 1 - 5/20 = 0.75. The clamp stops the
                     // comet from overshooting once the tick has passed.

@@ -277,7 +277,7 @@ public sealed class Hud
             string xpText = owner.XpToNext > 0 ? $"level {owner.Level}   {owner.Xp} / {owner.XpToNext} xp" : $"level {owner.Level}   max";
             Fade(Group.Xp, m, new Rectangle(0, sh - XpBarHeight - 20, sw, 26));
             // With no next level (XpToNext ≤ 0) the strip shows full and the text reads "max".
-            float xp = owner.XpToNext > 0 ? Math.Clamp((float)owner.Xp / (float)owner.XpToNext, 0f, 1f) : 1f;
+            float xp = owner.XpToNext > 0 ? Math.Clamp((float)owner.Xp / owner.XpToNext, 0f, 1f) : 1f;
             Blit(sb, _px, new Rectangle(0, xpBar.Y - 1, sw, 1), Color.Black * 0.8f);
             Blit(sb, _px, xpBar, new Color(22, 18, 30) * 0.85f);
             Blit(sb, _px, new Rectangle(0, xpBar.Y, (int)(sw * xp), xpBar.Height), new Color(160, 110, 240));
