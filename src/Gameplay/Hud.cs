@@ -365,7 +365,7 @@ public sealed class Hud
         {
             // The target panel sits above the XP strip with a 26 px gap left for the range line
             // drawn beneath it.
-            Rectangle r = new(sw / 2 - 180, sh - 6 - 26 - 66, 360, 66);
+            Rectangle r = new(sw / 2 - 180, sh - XpBarHeight - 26 - 66, 360, 66);
             // The hover rect includes the 20 px under the panel so the range line fades along with
             // it.
             Fade(Group.Target, m, new Rectangle(r.X, r.Y, r.Width, r.Height + 20));
