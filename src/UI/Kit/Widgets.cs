@@ -244,7 +244,7 @@ namespace Cross_platform.Game.UI.Kit
 
             // Main fill + top sheen, one border, brightening when hot.
             int k = ui.FrameK;
-            ui.Skin.DrawNine(ui.Sb, ui.Skin.Fill(FrameStyle.Button), r, 16, k, br);
+            ui.Skin.DrawNine(ui.Sb, ui.Skin.Fill(FrameStyle.Button), r, Skin.FrameMargin, k, br);
             var inner = r;
             inner.Inflate(-2 * k, -2 * k);
             ui.Sb.Draw(ui.Skin.GradientV, new Rectangle(inner.X, inner.Y, inner.Width, inner.Height * 3 / 4), tl);

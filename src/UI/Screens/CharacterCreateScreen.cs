@@ -41,7 +41,7 @@ public sealed class CharacterCreateScreen : MenuScreen
         // Index 0 to 11 maps to "Style 1" to "Style 12". Prefill clamps into that range, and
         // Create casts the index to a byte.
         _appearance = W.Add(new Selector("Appearance",
-            Enumerable.Range(1, 12).Select(i => $"Style {i}").ToArray(), 0) { LabelFraction = 0.36f });
+            Enumerable.Range(1, Appearance.Count).Select(i => $"Style {i}").ToArray(), 0) { LabelFraction = 0.36f });
 
         _create = W.Add(new Button("Create", Create, ButtonStyle.Primary) { Icon = flow.Ui.Skin.Icon("checkmark") });
         _back = W.Add(new Button("Back", () => OnBack(flow.Ui)));
@@ -57,7 +57,7 @@ public sealed class CharacterCreateScreen : MenuScreen
         _name.Text = name;
         _cls = cls;
         // Out-of-range looks are clamped rather than rejected: -3 becomes 0 and 20 becomes 11.
-        _appearance.Index = Math.Clamp(appearance, 0, 11);
+        _appearance.Index = Math.Clamp(appearance, 0, Appearance.Count - 1);
     }
 
     internal void Choose(VocationId v, UiContext ui)

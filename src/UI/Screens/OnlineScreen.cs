@@ -1,6 +1,7 @@
 using Cross_platform.Game.App;
 using Cross_platform.Game.UI.Kit;
 using Cross_platform.Net.Client;
+using Cross_platform.Shared;
 using Microsoft.Xna.Framework;
 
 namespace Cross_platform.Game.UI.Screens;
@@ -172,14 +173,14 @@ public sealed class OnlineScreen : MenuScreen
             Flow.Ui.Play("ui_error");
             return;
         }
-        if (world.Protocol != 9)
+        if (world.Protocol != GameVersion.Protocol)
         {
-            if (world.Protocol > 9 && Flow.Updater.Enabled)
+            if (world.Protocol > GameVersion.Protocol && Flow.Updater.Enabled)
             {
                 Flow.Push(new UpdateScreen(Flow, Flow.Updater));
                 return;
             }
-            _error = world.Protocol > 9
+            _error = world.Protocol > GameVersion.Protocol
                 ? "Your game is out of date: download the latest version from the website."
                 : world.Name + " runs an older version.";
             Flow.Ui.Play("ui_error");
