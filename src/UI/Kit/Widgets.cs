@@ -107,9 +107,8 @@ namespace Cross_platform.Game.UI.Kit
                 if (w.Visible) w.Update(ui, ReferenceEquals(w, Focused));
 
             // Centralised tooltip query: hovered widget wins on mouse, focused widget on gamepad.
-            var tipWidget = hovered;
-            var tip = tipWidget?.Tooltip;
-            if (tip != null && tipWidget!.Visible) ui.RequestTooltip(tip, tipWidget.Bounds);
+            var tip = hovered?.Tooltip;
+            if (tip != null && hovered!.Visible) ui.RequestTooltip(tip, hovered.Bounds);
             else if (input.UsingPad && Focused?.Tooltip is { } ft) ui.RequestTooltip(ft, Focused.Bounds);
         }
 

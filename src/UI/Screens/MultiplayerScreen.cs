@@ -167,10 +167,9 @@ public sealed class MultiplayerScreen : MenuScreen
         _join.Bounds = new Rectangle(rx, buttonsY, colW, barH);
         _port.Bounds = new Rectangle(lx, y2, ui.Px(220), boxH);
         _host.Bounds = new Rectangle(lx, buttonsY, colW, barH);
-        var panelLayout = PanelRect(ui);
         // Back is anchored to the panel bottom rather than to the fields, so it stays in place at
         // any scale.
-        _back.Bounds = new Rectangle(panelLayout.Center.X - ui.Px(130), panelLayout.Bottom - ui.Px(48) - ui.Px(56), ui.Px(260), ui.Px(56));
+        _back.Bounds = new Rectangle(panel.Center.X - ui.Px(130), panel.Bottom - ui.Px(48) - ui.Px(56), ui.Px(260), ui.Px(56));
     }
 
     protected override void DrawBack(UiContext ui)
