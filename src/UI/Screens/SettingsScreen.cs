@@ -227,7 +227,7 @@ public sealed class SettingsScreen : MenuScreen
         }
 
         // Rebuild rather than patching widgets in place; cheaper to get right than
-        // to keep Slider.Value and Selector.Selected in step with SettingsStore.
+        // to keep Slider.Value and Selector.Index in step with SettingsStore.
         var fresh = new SettingsScreen(Flow, _tab);
         // Pop then Push swaps this screen for the rebuilt one in the same place on the stack. If
         // Stack is null, nothing is swapped.
