@@ -142,7 +142,7 @@ public sealed class InventoryScreen : PanelScreen
         ItemDef d;
         // Items whose definition is unknown are ignored without any sound.
         if (it == null || (d = Items.Get(it.Id)) == null) return;
-        if (d.Kind == ItemKind.Equipment)
+        if (d.Kind == ItemKind.Gear)
         {
             // With no character loaded, the player counts as level 1, the same fallback used when
             // building and drawing.
@@ -274,8 +274,8 @@ public sealed class InventoryScreen : PanelScreen
             ItemDef d = it == null ? null : Items.Get(it.Id);
             if (d != null)
             {
-                _primary.Text = d.Kind switch { ItemKind.Equipment => "Equip", ItemKind.Consumable => "Use", _ => "-" };
-                _primary.Enabled = d.Kind == ItemKind.Consumable || d.Kind == ItemKind.Equipment && d.RequiredLevel <= (_client.Character?.Level ?? 1);
+                _primary.Text = d.Kind switch { ItemKind.Gear => "Equip", ItemKind.Consumable => "Use", _ => "-" };
+                _primary.Enabled = d.Kind == ItemKind.Consumable || d.Kind == ItemKind.Gear && d.RequiredLevel <= (_client.Character?.Level ?? 1);
                 _drop.Enabled = true;   // anything carried can go on the ground
                 return;
             }
@@ -315,11 +315,11 @@ public sealed class InventoryScreen : PanelScreen
             s.Count = it?.Count ?? 0;
             s.Rarity = d?.Rarity ?? ItemRarity.Common;
             s.Icon = d != null ? Flow.ItemIcon(d.Key) : null;
-            s.Locked = d != null && d.Kind == ItemKind.Equipment && d.RequiredLevel > level;
+            s.Locked = d != null && d.Kind == ItemKind.Gear && d.RequiredLevel > level;
             // The 0.01 margin stops a tie, or a float rounding difference, from marking an item as
             // an upgrade. A slot with nothing worn scores 0, so any equipment with a positive
             // score counts as an upgrade there.
-            s.Upgrade = d != null && d.Kind == ItemKind.Equipment && !s.Locked && Score(d) > Score(Worn(d.Slot)) + 0.01f;
+            s.Upgrade = d != null && d.Kind == ItemKind.Gear && !s.Locked && Score(d) > Score(Worn(d.Slot)) + 0.01f;
         }
     }
 
@@ -428,7 +428,7 @@ public sealed class InventoryScreen : PanelScreen
         {
             ItemDto it = BagItem(bi);
             ItemDef d = it == null ? null : Items.Get(it.Id);
-            if (d != null) ItemCard.Draw(ui, detailRect, d, d.Kind == ItemKind.Equipment ? Worn(d.Slot) : null, ch?.Level ?? 1);
+            if (d != null) ItemCard.Draw(ui, detailRect, d, d.Kind == ItemKind.Gear ? Worn(d.Slot) : null, ch?.Level ?? 1);
             else EmptyCard(ui, detailRect, "Empty", "A free bag slot.");
         }
         else

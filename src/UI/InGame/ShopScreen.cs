@@ -127,10 +127,10 @@ public sealed class ShopScreen : MenuScreen
     }
 
     /// <summary>
-    /// Only armor is compared against the equipped item in the same slot. Every other kind, an
+    /// Only gear is compared against the equipped item in the same slot. Every other kind, an
     /// empty slot, or no character gives null, so the card shows no comparison.
     /// </summary>
-    private ItemDef? EquippedIn(ItemDef d) => d.Kind == ItemKind.Armor
+    private ItemDef? EquippedIn(ItemDef d) => d.Kind == ItemKind.Gear
         && _client.Character?.EquippedItems.TryGetValue((int)d.Slot, out var inst) == true
         ? Items.Get(inst.Id) : null;
 
