@@ -187,11 +187,11 @@ public sealed class ChatBox
                     var head = lines[0];
                     // If wrapping split the sender prefix itself, only the part on the first row
                     // is coloured as the sender.
-                    var senderLen = head.Length >= prefix.Length ? prefix : head;
-                    ui.Text(UiFonts.Small, senderLen, position, UiTheme.Accent * alpha);
-                    ui.Text(UiFonts.Small, head[senderLen.Length..], position
+                    var sender = head.Length >= prefix.Length ? prefix : head;
+                    ui.Text(UiFonts.Small, sender, position, UiTheme.Accent * alpha);
+                    ui.Text(UiFonts.Small, head[sender.Length..], position
                         + new Microsoft.Xna.Framework.Vector2(
-                            ui.Measure(UiFonts.Small, senderLen).X, 0), line.Color * alpha);
+                            ui.Measure(UiFonts.Small, sender).X, 0), line.Color * alpha);
                 }
                 else
                 {

@@ -199,8 +199,8 @@ public sealed class InventoryScreen : PanelScreen
     private (Rectangle Gear, Rectangle Bag, Rectangle Detail) Columns(UiContext ui)
     {
         Rectangle panel = ContentArea(ui, PanelRect(ui));
-        int gap = ui.Px(28), detailW = ui.Px(440), guideW = ui.Px(340);
-        var gear = new Rectangle(panel.X, panel.Y, detailW, panel.Height);
+        int gap = ui.Px(28), gearW = ui.Px(440), guideW = ui.Px(340);
+        var gear = new Rectangle(panel.X, panel.Y, gearW, panel.Height);
         var guide = new Rectangle(panel.Right - guideW, panel.Y, guideW, panel.Height);
         // Whatever width is left after the gear and guide columns plus two gaps. For example, an
         // unscaled 1440 wide content area gives 1440 - 440 - 340 - 56 = 604.

@@ -28,16 +28,16 @@ public static class ItemCard
         var s = new System.Collections.Generic.List<(string, float, bool)>();
         // Zero stats are left out, with a small tolerance so float noise like 0.00001 does not
         // print as "+0".
-        void hi(string l, float v, bool pct = false) { if (System.MathF.Abs(v) > 0.0001f) s.Add((l, v, pct)); }
-        hi("Attack", d.AttackDamage);
-        hi("Armor", d.Armor);
-        hi("Max HP", d.MaxHealthBonus);
-        hi("Max Mana", d.MaxManaBonus);
-        hi("HP regen", d.HealthRegen);
-        hi("Mana regen", d.ManaRegen);
+        void Add(string l, float v, bool pct = false) { if (System.MathF.Abs(v) > 0.0001f) s.Add((l, v, pct)); }
+        Add("Attack", d.AttackDamage);
+        Add("Armor", d.Armor);
+        Add("Max HP", d.MaxHealthBonus);
+        Add("Max Mana", d.MaxManaBonus);
+        Add("HP regen", d.HealthRegen);
+        Add("Mana regen", d.ManaRegen);
         // Stored as a fraction and shown as a percent: 0.05 becomes 5, printed "+5%".
-        hi("Crit chance", d.CritChance * 100f, true);
-        hi("Move speed", d.MoveSpeedBonus * 100f, true);
+        Add("Crit chance", d.CritChance * 100f, true);
+        Add("Move speed", d.MoveSpeedBonus * 100f, true);
         return s;
     }
 

@@ -280,8 +280,8 @@ public sealed class MapScreen : PanelScreen
         MenuScreen.Section(ui, "Quests", side.X, y, side.Width);
         y += ui.Px(34);
 
-        var quests = _client.Character;
-        if (quests is null || quests.ActiveQuests.Count == 0)
+        var ch = _client.Character;
+        if (ch is null || ch.ActiveQuests.Count == 0)
         {
             ui.Text(UiFonts.Small, "No active quests.", new Vector2(side.X, y), UiTheme.TextMuted);
             y += ui.Px(26);
@@ -290,7 +290,7 @@ public sealed class MapScreen : PanelScreen
         {
             // The list shows at most six quests so the legend still fits above the buttons. Quests
             // without a definition are skipped rather than shown blank.
-            foreach (var aq in quests.ActiveQuests.Take(6))
+            foreach (var aq in ch.ActiveQuests.Take(6))
             {
                 if (Quests.Get(aq.QuestId) is not { } def) continue;
                 // Progress is keyed by the objective's index as a string. A missing key counts as

@@ -55,7 +55,7 @@ public sealed class PauseMenu : MenuScreen
         int y = c.Y + ui.Px(6);
 
         // Panel buttons, two per row
-        int third = (w - gap) / 2;
+        int half = (w - gap) / 2;
         int rowH = ui.Px(52);
         for (int i = 0; i < _panels.Length; i++)
         {
@@ -63,7 +63,7 @@ public sealed class PauseMenu : MenuScreen
             // width. With five names, index 4 gets width w.
             _panels[i].Bounds = (i == _panels.Length - 1 && i % 2 == 0)
                 ? new Rectangle(c.X, y + (i / 2) * (rowH + ui.Px(10)), w, rowH)
-                : new Rectangle(c.X + (i % 2) * (third + gap), y + (i / 2) * (rowH + ui.Px(10)), third, rowH);
+                : new Rectangle(c.X + (i % 2) * (half + gap), y + (i / 2) * (rowH + ui.Px(10)), half, rowH);
         }
 
         // Rounds the row count up, so five panels take three rows, then adds an 18px margin before
