@@ -32,8 +32,8 @@ public sealed class InventoryScreen : PanelScreen
     /// </summary>
     private readonly ItemSlot[] _equip = new ItemSlot[8];
     /// <summary>
-    /// Twenty-four cells, four rows of BagColumns. The literal 24 used as the bag limit elsewhere
-    /// has to match this length.
+    /// Twenty-four cells, four rows of BagColumns. Its length is also the bag limit that taking
+    /// gear off checks.
     /// </summary>
     private readonly ItemSlot[] _bag = new ItemSlot[24];
     private readonly Button _primary, _drop, _close;
@@ -131,7 +131,7 @@ public sealed class InventoryScreen : PanelScreen
         if (Worn(slot) == null) return;
         // Taking an item off needs a free bag cell. With 24 items carried, the request is never
         // sent and only an error sound plays.
-        if (Carried.Count >= 24) { Flow.Ui.Play("ui_error"); return; }
+        if (Carried.Count >= _bag.Length) { Flow.Ui.Play("ui_error"); return; }
         Flow.Ui.Play("ui_click");
         _client.UnequipItem(slot);
     }
@@ -264,7 +264,7 @@ public sealed class InventoryScreen : PanelScreen
         {
             _primary.Text = "Unequip";
             // Uses the same conditions as Unequip, so an enabled button always sends a request.
-            _primary.Enabled = Worn((EquipmentSlot)gearIdx) != null && Carried.Count < 24;
+            _primary.Enabled = Worn((EquipmentSlot)gearIdx) != null && Carried.Count < _bag.Length;
             _drop.Enabled = false;   // it is worn, not carried - nothing on the ground to drop
             return;
         }
@@ -405,7 +405,7 @@ public sealed class InventoryScreen : PanelScreen
             }
         }
 
-        MenuScreen.Section(ui, $"Bag  {Carried.Count} / {24}", mid.X, mid.Y, mid.Width);
+        MenuScreen.Section(ui, $"Bag  {Carried.Count} / {_bag.Length}", mid.X, mid.Y, mid.Width);
         int gap = CellGap(ui);
         // Rounds the row count up: (24 + 5) / 6 = 4 rows.
         int gridBottom = mid.Y + HeaderH(ui) + ((_bag.Length + BagColumns - 1) / BagColumns) * (cell + gap);

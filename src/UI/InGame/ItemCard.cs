@@ -49,9 +49,9 @@ public static class ItemCard
 
     static string KindLine(ItemDef d) => d.Kind switch
     {
-        ItemKind.Gear => $"{d.Rarity} {SlotName(d.Slot)}" + (d.Element != 0 ? $" · {d.Element}" : ""),
+        ItemKind.Gear => $"{d.Rarity} {SlotName(d.Slot)}" + (d.Element != Element.None ? $" · {d.Element}" : ""),
         ItemKind.Consumable => "Consumable",
-        ItemKind.Material => "Crafting material" + (d.Element != 0 ? $" · {d.Element}" : ""),
+        ItemKind.Material => "Crafting material" + (d.Element != Element.None ? $" · {d.Element}" : ""),
         _ => "Quest item",
     };
 

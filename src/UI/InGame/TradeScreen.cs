@@ -2,6 +2,7 @@ using Cross_platform.Game.UI.Kit;
 using Cross_platform.Game.UI.Screens;
 using Cross_platform.Game.App;
 using Cross_platform.Net.Client;
+using Cross_platform.Shared.Enums;
 using Cross_platform.Shared.Packets;
 using Cross_platform.Sim.Content;
 using Microsoft.Xna.Framework;
@@ -142,7 +143,7 @@ public sealed class TradeScreen : MenuScreen
         var def = key.Length > 0 ? Items.Get(key) : null;
         s.ItemKey = def?.Key ?? "";
         s.Count = count;
-        s.Rarity = def?.Rarity ?? 0;
+        s.Rarity = def?.Rarity ?? ItemRarity.Common;
         s.Icon = def != null ? flow.ItemIcon(def.Key) : null;
     }
 
