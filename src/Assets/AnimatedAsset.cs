@@ -1,7 +1,6 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Graphics.PackedVector;
-using Cross_platform.Game.Assets;
 using Cross_platform.Game.Render;
 
 namespace Cross_platform.Game.Assets;
@@ -21,8 +20,8 @@ public sealed class AnimatedAsset : IDisposable
     /// <summary>
     /// 72 is the SkinnedEffect bone limit; _boneSets has one extra slot so index 72 is valid.
     /// </summary>
-    private readonly Matrix[] _bones = new Matrix[72];   // bone palette for the current skinned part
-    private readonly Matrix[][] _boneSets = new Matrix[73][]; // cached per joint count for the skinned effect
+    private readonly Matrix[] _bones = new Matrix[SkinnedEffect.MaxBones];   // bone palette for the current skinned part
+    private readonly Matrix[][] _boneSets = new Matrix[SkinnedEffect.MaxBones + 1][]; // cached per joint count for the skinned effect
 
     public GltfModel Model { get; }
     /// Boxes in model space at the rest pose. `RestBounds` spans every part; `BodyBounds`
@@ -69,7 +68,7 @@ public sealed class AnimatedAsset : IDisposable
                 {
                     var mat = m.Materials[p.Material];
                     part.Color = new Vector3(mat.BaseColor.X, mat.BaseColor.Y, mat.BaseColor.Z);
-                    part.Texture = lib.Texture(m, mat.Image)?.Item1;
+                    part.Texture = lib.Texture(m, mat.Image)?.Texture;
                 }
                 // glTF is right-handed; MonoGame's projection is left-handed — reversing
                 // the winding keeps back-culling geometrically consistent.
