@@ -181,10 +181,9 @@ public sealed class GltfModel
     public void Globals(Matrix[] locals, Matrix[] into)
     {
         EnsureOrder();
-        var g = into;
         var parent = _parent!;
         foreach (int i in _order!)
-            g[i] = parent[i] < 0 ? locals[i] : locals[i] * g[parent[i]];
+            into[i] = parent[i] < 0 ? locals[i] : locals[i] * into[parent[i]];
     }
 
     private void EnsureOrder()
