@@ -18,13 +18,13 @@ public sealed class FollowCamera
     public float Yaw { get; set; }= MathHelper.ToRadians(45f);
     public float Pitch { get; set; }= MathHelper.ToRadians(58f);
 
-    public float Distance { get; private set; }= 18.25f;
+    public float Distance { get; private set; }= FairDistance;
     /// <summary>
     /// With Min and Max both equal to FairDistance, Zoom and SetDistance always land on 18.25 until
     /// one of them is changed.
     /// </summary>
-    public float MinDistance { get; set; }= 18.25f;
-    public float MaxDistance { get; set; }= 18.25f;
+    public float MinDistance { get; set; }= FairDistance;
+    public float MaxDistance { get; set; }= FairDistance;
     public float FieldOfView { get; set; }= MathHelper.ToRadians(45f);
     public float LookAheadMax { get; set; } = 2.5f;
 
