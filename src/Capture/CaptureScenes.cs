@@ -439,7 +439,7 @@ public static class CaptureScenes
                 c.ShowHelp(false);
                 c.SetZoom(15f);
                 c.PlacePlayer(V(world.PlayerSpawn));
-                // Each tuple is name, a number, the health fraction from 0 to 1, and whether the
+                // Each tuple is name, level, the health fraction from 0 to 1, and whether the
                 // member leads; 0f is the dead member.
                 c.PreviewParty(
                     ("Sylwen", 9, 1f, true),      // the leader

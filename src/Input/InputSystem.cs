@@ -1,6 +1,6 @@
 #region:PURPOSE
 // Polls keyboard, mouse and gamepad once a frame and offers a single, 
-// named polling point for every game action (InputDefs.cs).
+// named polling point for every game action (Enums.cs).
 // Gameplay reads actions, never keys  — which is what makes the control
 // layer swappable (PC today, mobile/touch later): only this file's mappings
 // change, not the callers.
