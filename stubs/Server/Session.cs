@@ -44,10 +44,10 @@ public sealed partial class Session
     internal uint AckTick { get; set; }
     internal MoverState AckMover { get; set; }
 
-    /// <summary>Sends a packet (an IPacket) to this client.</summary>
-    public void Send(object packet, bool reliable = true)
+    /// <summary>Sends a packet to this client.</summary>
+    public void Send(IPacket packet, bool reliable = true)
     {
-        if (!Closed) Transport.Send(ConnectionId, PacketCodec.Encode((IPacket)packet), reliable);
+        if (!Closed) Transport.Send(ConnectionId, PacketCodec.Encode(packet), reliable);
     }
 
     /// <summary>Sends a line for the client's message feed (or the character select's error).</summary>

@@ -2,6 +2,7 @@
 using System.Numerics;
 using Cross_platform.Net;
 using Cross_platform.Shared.Packets;
+using Cross_platform.Shared.Protocol;
 using Cross_platform.Sim.Content;
 using Cross_platform.Sim.Core;
 using Cross_platform.Sim.World;
@@ -32,8 +33,8 @@ public sealed partial class Zone
     /// <summary>The sessions whose characters are in this zone.</summary>
     public IEnumerable<Session> Sessions => Host.Sessions.Where(s => s.Zone == this);
 
-    /// <summary>Sends a packet (an IPacket) to every session in this zone, reliably.</summary>
-    public void Broadcast(object packet)
+    /// <summary>Sends a packet to every session in this zone, reliably.</summary>
+    public void Broadcast(IPacket packet)
     {
         foreach (var s in Sessions) s.Send(packet);
     }
