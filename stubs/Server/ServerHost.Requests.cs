@@ -171,7 +171,7 @@ public sealed partial class ServerHost
             s.SendSystem("Your bag is full.");
             return;
         }
-        if (!world.TakeLoot((uint)dropId, out _, out _)) return;
+        if (!world.TakeLoot(dropId, out _, out _)) return;
         c.Add(def.Key, d.Count);
         PushState(s);
     }

@@ -85,11 +85,11 @@ public sealed partial class SimWorld
     public LootDrop? GetLoot(int dropId) => _loot.GetValueOrDefault(dropId);
 
     /// <summary>Takes a drop off the ground (and tells the zone); false when it is gone.</summary>
-    public bool TakeLoot(uint dropId, out ushort itemId, out int count)
+    public bool TakeLoot(int dropId, out ushort itemId, out int count)
     {
         itemId = 0;
         count = 0;
-        if (!_loot.Remove((int)dropId, out var d)) return false;
+        if (!_loot.Remove(dropId, out var d)) return false;
         itemId = d.ItemId;
         count = d.Count;
         Zone.Broadcast(new StcLootRemovedPacket { DropId = d.Id });
@@ -122,6 +122,6 @@ public sealed partial class SimWorld
     {
         StepRules();
         foreach (var d in _loot.Values.Where(d => d.DespawnTick <= Tick).ToList())
-            TakeLoot((uint)d.Id, out _, out _);
+            TakeLoot(d.Id, out _, out _);
     }
 }
