@@ -29,9 +29,9 @@ public sealed class SimTests
     private static float Run(CollisionWorld w, ref MoverState s, Vector2 move, float seconds, bool jump = false)
     {
         float top = s.Position.Y;
-        for (int i = 0; i < (int)(seconds * 30); i++)
+        for (int i = 0; i < (int)(seconds * SimConfig.TickRate); i++)
         {
-            Mover.Step(ref s, move, jump && i == 1, 1f, w, Tuning, 1f / 30f);
+            Mover.Step(ref s, move, jump && i == 1, 1f, w, Tuning, 1f / SimConfig.TickRate);
             top = MathF.Max(top, s.Position.Y);
         }
         return top;
