@@ -10,7 +10,7 @@ using Cross_platform.Sim.Core;
 namespace Cross_platform.Game.Gameplay;
 
 /// <summary>
-/// Het speelscherm.
+/// The gameplay screen.
 /// </summary>
 public sealed partial class GameplayScreen : ICaptureContext, IDisposable, IWorldMap
 {
@@ -24,15 +24,15 @@ public sealed partial class GameplayScreen : ICaptureContext, IDisposable, IWorl
         GameAction.Ability3, GameAction.Ability4, GameAction.Blink,
     };
 
-    // Hemelkleur buiten: dofblauw.
+    // Outdoor sky colour: a dull blue.
     private static readonly Color OutdoorSky = new(118, 146, 176);
 
-    // Gele quest-area.
+    // Quest areas are yellow.
     private static readonly Color QuestAreaColor = new(255, 214, 110);
 
-    // ── VFX (client-side spektakel) ───────────────────────────────────────
-    // Projectielen trekken een spoor op hun geïnterpoleerde positie;
-    // impacts/casts spelen hun events hier af.
+    // ── VFX (client-side spectacle) ─────────────────────────────────────────
+    // Projectiles leave a trail at their interpolated position;
+    // impacts and casts play their events here.
 
     private void UpdateVfx(float dt)
     {
@@ -40,7 +40,7 @@ public sealed partial class GameplayScreen : ICaptureContext, IDisposable, IWorl
         // Chance per frame to emit a trail puff, scaled by frame time so the emission rate stays
         // near 60 per second. At 30 fps dt*60 is 2, which is capped at 1, so slow frames lose
         // puffs instead of making more.
-        float spark = MathF.Min(1f, dt * 60f); // bijsturen naar ~60/s
+        float spark = MathF.Min(1f, dt * 60f); // steer towards ~60/s
         foreach (var p in _client.InterpolatedProjectiles())
         {
             Vector3 pos = p.Position.ToXna();
@@ -58,7 +58,7 @@ public sealed partial class GameplayScreen : ICaptureContext, IDisposable, IWorl
                 case ProjectileKind.Slam:
                     if (_vfx.R(0, 1) < spark)
                     {
-                        // Stofspoor aan de voet, wat aan elke kant wegvliegt.
+                        // A dust trail at the foot, flying off to either side.
                         Vector3 axis = Vector3.Cross(p.Direction.ToXna(), Vector3.Up);
                         // When the projectile moves straight up or down the cross product is close
                         // to zero; it is left unnormalised then, so the spread collapses to the
@@ -70,7 +70,7 @@ public sealed partial class GameplayScreen : ICaptureContext, IDisposable, IWorl
                     }
                     break;
                 case ProjectileKind.Orb:
-                    // Komeet: vurige kern + rookstaart, van de hemel naar het doel.
+                    // Comet: fiery core + smoke tail, from the sky to the target.
                     var ab = AbilityDefs.Get(p.Ability);
                     // Flight time in ticks comes from the ability's Delay, or 1 when the
                     // definition is missing, and is held at least 1 so the progress division never
@@ -95,7 +95,7 @@ public sealed partial class GameplayScreen : ICaptureContext, IDisposable, IWorl
             }
         }
 
-        // Stofwolkje bij daadwerkelijk de grond raken (val, landing).
+        // A puff of dust on actually touching the ground (fall, landing).
         foreach (var e in _views.All)
         {
             // An entity that has no entry yet gets a default struct, so grounded starts false and
@@ -108,7 +108,7 @@ public sealed partial class GameplayScreen : ICaptureContext, IDisposable, IWorl
                 _vfx.Dust(e.Position, new Color(170, 160, 140, 170), 6, 0.8f, 0.5f);
                 if (e.Id == _client.LocalId) Audio?.Play("land", 0.5f);
             }
-            // Lopen op het gras: geluid + stofhapje om de voetstap.
+            // Walking on the grass: a sound and a bit of dust at each footstep.
             if (ground && e.Speed > 3f)
             {
                 // The step timer only counts down while the entity walks on the ground faster than
@@ -143,12 +143,12 @@ public sealed partial class GameplayScreen : ICaptureContext, IDisposable, IWorl
                     _vfx.Flash(p, "light_02", c * 0.8f, 0.6f, 1.6f, 0.18f, true);
                     var ab = AbilityDefs.Get(e.Ability);
                     if (ab != null && ab.IsAttack && ab.Projectile == null)
-                        _vfx.Flash(p, "slash_02", Color.White, 1.6f, 2f, 0.15f, true); // slag-inslag
+                        _vfx.Flash(p, "slash_02", Color.White, 1.6f, 2f, 0.15f, true); // melee impact
                     break;
                 }
             case SimEventType.Cast:
                 {
-                    // Flits op borsthoogte van de werper; ability 5 krijgt een ring aan de voeten.
+                    // A flash at the caster's chest height; ability 5 gets a ring at the feet.
                     var c = Palette.ForAbility(e.Ability);
                     var origin = e.Position.ToXna();
                     // When the caster can be interpolated, the flash follows the caster's rendered

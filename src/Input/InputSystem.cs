@@ -32,7 +32,7 @@ public sealed class InputSystem
 
     public InputDevice Device { get; private set; } = InputDevice.KeyboardMouse;
 
-    // alt-tab-д Action-ууд гацаж үлддэг учраас хаах 
+    // Off while the window is inactive: actions would otherwise stay stuck down across an alt-tab.
     bool _active = true;
 
     /// <summary>When true, keys, buttons and the wheel read as idle;
