@@ -22,7 +22,7 @@ public sealed class Minimap : IDisposable
         public float Area;      // >0: world-scale area indicator in metres, clipped at the edge
     }
 
-    readonly Texture2D _rt;
+    readonly Texture2D _bake;
     readonly Vector2 _center, _ext;   // footprint of the ortho bake
     readonly float _cos, _sin;        // bake yaw, cached
     readonly Texture2D _px;           // 1×1 for dots and strokes
@@ -31,7 +31,7 @@ public sealed class Minimap : IDisposable
     // HUD-visibility fade — the whole panel (bake, dots, border) goes with the HUD.
     public float Alpha { get; set; } = 1f;
 
-    public Texture2D Texture => _rt;
+    public Texture2D Texture => _bake;
     public Vector2 Extent => _ext;
 
     public Minimap(GraphicsDevice gd, Vector2 worldMin, Vector2 worldMax, Action<Matrix, Matrix> drawWorld, float bakeYaw, int size = 512)
@@ -65,8 +65,8 @@ public sealed class Minimap : IDisposable
         // Copy the bake into a plain texture so the staging target can be released.
         var pixels = new Color[size * size];
         staging.GetData(pixels);
-        _rt = new Texture2D(gd, size, size);
-        _rt.SetData(pixels);
+        _bake = new Texture2D(gd, size, size);
+        _bake.SetData(pixels);
     }
 
     // World XZ → UV against the bake's own footprint, so dots land right however
@@ -106,16 +106,16 @@ public sealed class Minimap : IDisposable
         // Uses the X extent for both axes, so a non-square footprint stretches the window
         // vertically.
         float ru = radius / _ext.X;     // metres → UV, one factor even though the window is square
-        int tw = _rt.Width, th = _rt.Height;
+        int tw = _bake.Width, th = _bake.Height;
         var src = new Rectangle((int)((c.X - ru) * tw), (int)((c.Y - ru) * th),
                                 (int)(ru * 2 * tw), (int)(ru * 2 * th));
 
         sb.Draw(_px, new Rectangle(dest.X - 3, dest.Y - 3, dest.Width + 6, dest.Height + 6),
                 new Color(20, 16, 12) * (.9f * Alpha));
-        sb.Draw(_rt, dest, src, Color.White * Alpha);
+        sb.Draw(_bake, dest, src, Color.White * Alpha);
 
         Vector2? toSkyline = null;
-        bool sawLimit = false;
+        bool areaInWindow = false;
         foreach (var m in markers)
         {
             // A marker one window-width right of centre gives rel.X = 1, off the panel.
@@ -135,12 +135,10 @@ public sealed class Minimap : IDisposable
                     continue;
                 }
                 // Any area overlapping the window suppresses the edge arrow for the whole frame.
-                sawLimit = true;
-                var area = new Rectangle((int)(p.X - pr * dest.Width), (int)(p.Y - pr * dest.Height),
-                                         (int)(pr * 2 * dest.Width), (int)(pr * 2 * dest.Height));
-                var s = Rectangle.Intersect(area, dest);
+                areaInWindow = true;
                 var full = new Rectangle((int)(p.X - pr * dest.Width), (int)(p.Y - pr * dest.Height),
                                          (int)(pr * 2 * dest.Width), (int)(pr * 2 * dest.Height));
+                var s = Rectangle.Intersect(full, dest);
                 if (s.Width <= 0 || s.Height <= 0 || full.Width <= 0) continue;
                 var d = Disc(sb.GraphicsDevice);
                 // Clipping to the panel would squash the disc, so the source rectangle is cut by
@@ -173,7 +171,7 @@ public sealed class Minimap : IDisposable
 
         // An area further out than the window shows at the skyline, pointing the way.
         // Without it the map reads "nothing near you" instead of "something near you".
-        if (!sawLimit && toSkyline is { } far && far.LengthSquared() > 1e-6f)
+        if (!areaInWindow && toSkyline is { } far && far.LengthSquared() > 1e-6f)
         {
             var dir = Vector2.Normalize(far);
             // Scales the direction so its larger component reaches the panel edge, with a 7-pixel
@@ -206,5 +204,5 @@ public sealed class Minimap : IDisposable
         }
     }
 
-    public void Dispose() { _rt.Dispose(); _px.Dispose(); _disc?.Dispose(); }
+    public void Dispose() { _bake.Dispose(); _px.Dispose(); _disc?.Dispose(); }
 }
