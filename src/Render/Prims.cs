@@ -211,7 +211,6 @@ public sealed class Prims
         // frame.
         if (_scratch.Length < n) _scratch = new VertexPositionColor[Math.Max(n, _scratch.Length * 2)];
         System.Runtime.InteropServices.CollectionsMarshal.AsSpan(list).CopyTo(_scratch);
-        var arr = _scratch;
         // DrawUserPrimitives caps at ~65k vertices — chunk so dense scenes never crash.
         foreach (var pass in _fx.CurrentTechnique.Passes)
         {
@@ -220,7 +219,7 @@ public sealed class Prims
             for (int offset = 0; offset < n; offset += 30000)
             {
                 int cnt = Math.Min(30000, n - offset);
-                _gd.DrawUserPrimitives(PrimitiveType.TriangleList, arr, offset, cnt / 3);
+                _gd.DrawUserPrimitives(PrimitiveType.TriangleList, _scratch, offset, cnt / 3);
             }
         }
     }
@@ -258,17 +257,16 @@ public static class Prof
         // Closes the current segment into the "_" placeholder, which is left out of the printout.
         Begin("_"); // close the previous segment
         _cur = null;
-        if (_cur == null)
-            if (Sw.Elapsed.TotalMilliseconds - _lastPrint > 2000)
-            {
-                // Guards against division by zero when Frame was never called in the window.
-                _frames = Math.Max(1, _frames);
-                var parts = new List<string>();
-                // Values are average milliseconds per frame over the print window.
-                foreach (var kv in Acc) if (kv.Key != "_") parts.Add($"{kv.Key}={kv.Value / _frames:F2}");
-                Console.WriteLine("[prof] " + string.Join(" ", parts));
-                Acc.Clear(); _frames = 0; _lastPrint = Sw.Elapsed.TotalMilliseconds;
-            }
+        if (Sw.Elapsed.TotalMilliseconds - _lastPrint > 2000)
+        {
+            // Guards against division by zero when Frame was never called in the window.
+            _frames = Math.Max(1, _frames);
+            var parts = new List<string>();
+            // Values are average milliseconds per frame over the print window.
+            foreach (var kv in Acc) if (kv.Key != "_") parts.Add($"{kv.Key}={kv.Value / _frames:F2}");
+            Console.WriteLine("[prof] " + string.Join(" ", parts));
+            Acc.Clear(); _frames = 0; _lastPrint = Sw.Elapsed.TotalMilliseconds;
+        }
     }
 
     public static void Frame() { if (On) _frames++; }
