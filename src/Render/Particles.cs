@@ -12,7 +12,7 @@ public sealed class Particles : IDisposable
     /// Plain value type; Update copies each element out of the list, mutates it and writes it back,
     /// so a change made to a copy is lost unless it is stored back the same way.
     /// </summary>
-    public struct P
+    public struct Particle
     {
         public Vector3 Pos, Vel;
         public float Age, Life, Size0, Size1;
@@ -33,7 +33,7 @@ public sealed class Particles : IDisposable
     /// <summary>
     /// Swap-removal in Update reorders this list, so particle order carries no meaning.
     /// </summary>
-    private readonly List<P> _ps = new(4096);
+    private readonly List<Particle> _ps = new(4096);
     /// <summary>
     /// Six vertices per particle: 24576 covers 4096 quads before Draw has to grow the array.
     /// </summary>
@@ -83,7 +83,7 @@ public sealed class Particles : IDisposable
     /// <summary>
     /// Hard cap of 6000 live particles; extra emissions are dropped without notice.
     /// </summary>
-    public void Add(in P p) { if (_ps.Count < 6000) _ps.Add(p); }
+    public void Add(in Particle p) { if (_ps.Count < 6000) _ps.Add(p); }
 
     // Convenience emitters.
     public void Burst(Vector3 at, string tex, Color c, int count, float speed, float life, float size,
@@ -96,7 +96,7 @@ public sealed class Particles : IDisposable
             // Blends between the raw and upward-folded Y; upBias 1 sends every particle upward, 0
             // leaves the sphere unchanged.
             d.Y = MathF.Abs(d.Y) * upBias + d.Y * (1f - upBias);
-            Add(new P
+            Add(new Particle
             {
                 Pos = at,
                 Vel = d * speed * R(0.4f, 1f),
@@ -120,7 +120,7 @@ public sealed class Particles : IDisposable
     /// </summary>
     public void Flash(Vector3 at, string tex, Color c, float size0, float size1, float life, bool additive = true)
     {
-        Add(new P
+        Add(new Particle
         {
             Pos = at,
             Life = life,
@@ -137,7 +137,7 @@ public sealed class Particles : IDisposable
     /// <summary>Fast high-opacity ember/tracer streak. Additive so denser trails bloom naturally.</summary>
     public void Trail(Vector3 at, string tex, Color c, float size, float life, Vector3 drift = default)
     {
-        Add(new P
+        Add(new Particle
         {
             Pos = at + RandomDir() * size * 0.15f,
             Vel = drift + RandomDir() * 0.3f,
@@ -162,7 +162,7 @@ public sealed class Particles : IDisposable
             // Y is always positive here, so dust only rises; the XZ part also offsets the spawn
             // point outward.
             var up = new Vector3(R(-1, 1), R(0.1f, 0.6f), R(-1, 1));
-            Add(new P
+            Add(new Particle
             {
                 Pos = at + new Vector3(up.X, 0, up.Z) * 0.2f,
                 Vel = up * R(0.5f, 1.6f),
@@ -188,7 +188,7 @@ public sealed class Particles : IDisposable
             // Even angular spacing; a count of zero skips the loop, so the division never runs.
             float a = MathHelper.TwoPi * i / count;
             var d = new Vector3(MathF.Cos(a), 0, MathF.Sin(a));
-            Add(new P
+            Add(new Particle
             {
                 Pos = at + d * 0.3f + Vector3.Up * 0.2f,
                 Vel = d * (radius / life) * 1.6f,
@@ -211,7 +211,7 @@ public sealed class Particles : IDisposable
         for (int i = 0; i < count; i++)
         {
             var d = new Vector3(R(-0.5f, 0.5f), R(0f, 0.3f), R(-0.5f, 0.5f));
-            Add(new P
+            Add(new Particle
             {
                 Pos = at + d,
                 Vel = Vector3.Up * (height / life) * R(0.6f, 1.2f),
