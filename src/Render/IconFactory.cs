@@ -129,12 +129,11 @@ public sealed class IconFactory : IDisposable
 
         // 4) outer dark frame (double ring) + bright rim.
         _sb.Begin(SpriteSortMode.Immediate, BlendState.AlphaBlend, SamplerState.PointClamp);
-        for (var i = 0; i < 4; i++)
+        for (var inset = 0; inset < 4; inset++)
         {
-            var inset = i;
             // Opacity drops 0.35, 0.27, 0.19, 0.11 from the outermost ring inward, giving a soft
             // dark edge four pixels deep.
-            var dark = Color.Black * (0.35f - i * 0.08f);
+            var dark = Color.Black * (0.35f - inset * 0.08f);
             // top / bottom / left / right border lines
             _sb.Draw(_px, new Rectangle(inset, inset, size - inset * 2, 1), dark);
             _sb.Draw(_px, new Rectangle(inset, size - 1 - inset, size - inset * 2, 1), dark);

@@ -611,13 +611,13 @@ public sealed class ItemIcons : IDisposable
                 if (i % 5 == 2) rr += 0.3f; // nub
                 outline.Add(new Vector2(MathF.Cos(a) * rr * 1.2f, MathF.Sin(a) * rr * 0.8f));
             }
-            var cC = Color.Lerp(col, new Color(220, 200, 170), 0.35f); // lighter fur belly
+            var belly = Color.Lerp(col, new Color(220, 200, 170), 0.35f); // lighter fur belly
             for (int i = 0; i < outline.Count; i++)
             {
                 var p0 = outline[i]; var p1 = outline[(i + 1) % outline.Count];
                 // The underside is drawn in the lighter belly colour. The top is an inset fan at
                 // 55% in the base colour, and the rim is a 0.06-thick edge darkened to 80%.
-                Tri(new Vector3(0, 0.05f, 0), new Vector3(p1.X, 0, p1.Y), new Vector3(p0.X, 0, p0.Y), cC);
+                Tri(new Vector3(0, 0.05f, 0), new Vector3(p1.X, 0, p1.Y), new Vector3(p0.X, 0, p0.Y), belly);
                 Tri(new Vector3(0, 0.05f, 0), new Vector3(p0.X * 0.55f, 0.04f, p0.Y * 0.55f), new Vector3(p1.X * 0.55f, 0.04f, p1.Y * 0.55f), col);
                 Quad(new Vector3(p0.X, 0, p0.Y), new Vector3(p1.X, 0, p1.Y), new Vector3(p1.X, -0.06f, p1.Y), new Vector3(p0.X, -0.06f, p0.Y), Color.Lerp(col, Color.Black, 0.2f));
             }

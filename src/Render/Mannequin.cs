@@ -88,7 +88,6 @@ public sealed class Mannequin : IDisposable
         // glowing orbs at both hands while casting, growing with the cast
         if (cast > 0.05f)
         {
-            var rune = p.Accent;
             for (int side = -1; side <= 1; side += 2)
             {
                 float ang = (side < 0 ? lArm : rArm) - p.Airborne * 0.6f;
@@ -98,7 +97,7 @@ public sealed class Mannequin : IDisposable
                       * Matrix.CreateTranslation(0.31f * side, 1.44f + bob, 0) * root;
                 // Emissive draw ignores Flash and lighting; the orb grows from radius 0.09 to 0.13
                 // over the cast.
-                Sphere(Matrix.CreateScale(0.09f + 0.04f * cast) * o, rune, 1f, emissive: true);
+                Sphere(Matrix.CreateScale(0.09f + 0.04f * cast) * o, p.Accent, 1f, emissive: true);
             }
         }
 
