@@ -63,9 +63,9 @@ public sealed class WaterRenderer : IDisposable
             for (int x = 0; x <= N; x++)
             {
                 float swell = MathF.Sin(x*.9f + time*.8f) * row;
-                // The stride 49 is N + 1 points per row; at swell = 1 the colour is (.33, .58,
+                // The stride is N + 1 points per row; at swell = 1 the colour is (.33, .58,
                 // .73) at alpha .72, at swell = -1 it is (.23, .46, .63).
-                _grid[z*49+x] = new Color(.28f + .05f*swell, .52f + .06f*swell, .68f + .05f*swell, .72f);
+                _grid[z*(N+1)+x] = new Color(.28f + .05f*swell, .52f + .06f*swell, .68f + .05f*swell, .72f);
             }
         }
         int j = 0;
@@ -79,7 +79,7 @@ public sealed class WaterRenderer : IDisposable
                 _v[j++].Color = t00; _v[j++].Color = t01; _v[j++].Color = t11;
             }
 
-        Color G(int ix, int iz) => _grid[iz * 49 + ix];
+        Color G(int ix, int iz) => _grid[iz * (N + 1) + ix];
     }
 
     public void Draw(GraphicsDevice gd, Matrix view, Matrix proj, float time, Lighting light)
