@@ -215,6 +215,7 @@ public sealed class TextBox : Widget
     public Action<string>? OnSubmit;
     public Action<string>? OnChanged;
     public bool Invalid;
+    public override bool ClickActivates => false;
 
     public TextBox(string placeholder = "", string text = "")
     {
